@@ -1,0 +1,10 @@
+using Microsoft.IO;
+
+namespace ERPC
+{
+    class MemoryStreamManager
+    {
+        public static RecyclableMemoryStreamManager Instance { set; get; }
+            = new RecyclableMemoryStreamManager();
+    }
+}

@@ -1,0 +1,53 @@
+using System;
+using System.Text;
+
+namespace UpdaterLibrary
+{
+    class Base64Helper
+    {
+        public static string EncodeBase64(string code_type, string code)
+        {
+            string encode = "";
+            byte[] bytes = Encoding.GetEncoding(code_type).GetBytes(code);
+            try
+            {
+                encode = Convert.ToBase64String(bytes);
+            }
+            catch
+            {
+                encode = code;
+            }
+            return encode;
+        }
+        public static string EncodeBase64(string code)
+        {
+            return EncodeBase64("utf-8", code);
+        }
+        public static string EncodeBase64(byte[] bytes)
+        {
+            return Convert.ToBase64String(bytes);
+        }
+        public static string DecodeBase64(string code)
+        {
+            return DecodeBase64("utf-8", code);
+        }
+        public static byte[] DecodeBase64Byte(string code)
+        {
+            return Convert.FromBase64String(code);
+        }
+        public static string DecodeBase64(string code_type, string code)
+        {
+            string decode = "";
+            byte[] bytes = Convert.FromBase64String(code);
+            try
+            {
+                decode = Encoding.GetEncoding(code_type).GetString(bytes);
+            }
+            catch
+            {
+                decode = code;
+            }
+            return decode;
+        }
+    }
+}

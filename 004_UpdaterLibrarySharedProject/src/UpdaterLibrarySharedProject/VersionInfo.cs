@@ -1,0 +1,11 @@
+using System;
+
+namespace UpdaterLibrarySharedProject
+{
+    public class VersionInfo
+    {
+        public string Version { get; set; }
+        public string Time { get; set; }
+        public string Context { get; set; }
+    }
+}

@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+
+namespace UpdaterLibrarySharedProject
+{
+    public class WaitTaskThreadHelper
+    {
+        private List<ManualResetEvent> manualEvents = new List<ManualResetEvent>();
+
+        public void StartThread(string name, Action<Object> action,Object stateObject)
+        {
+            ManualResetEvent eventX = new ManualResetEvent(false);
+            this.manualEvents.Add(eventX);
+            Thread thread = new Thread(new ParameterizedThreadStart((Object o) => {
+                WaitTaskThreadObject myObject = o as WaitTaskThreadObject;
+                try
+                {
+                    myObject?.Action?.Invoke(myObject.StateObject);
+                }
+                catch (Exception ex)
+                {
+                    throw ex;
+                }
+                finally
+                {
+                    myObject?.ManualResetEvent.Set();
+                }
+            }));
+            thread.Name = name;
+            thread.Start(new WaitTaskThreadObject()
+            {
+                Name = name,
+                StateObject = stateObject,
+                Action = action,
+                ManualResetEvent = eventX
+            });
+        }
+        public void StartThread<T>(string name, Action<T> action, T stateObject= default(T))
+        {
+            StartThread(name, (Object o) => { action?.Invoke((T)o); },stateObject);
+        }
+        public void StartThread(string name, Action action)
+        {
+            StartThread(name, (Object o) => { action?.Invoke(); }, null);
+        }
+
+        public void WaitAll()
+        {
+            if (manualEvents != null && manualEvents.Count > 0)
+            {
+                var qArr = manualEvents.ToArray();
+                WaitHandle.WaitAll(qArr);
+            }
+        }
+    }
+    public class WaitTaskThreadObject
+    {
+        public string Name { get; set; }
+        public object StateObject { get; set; }
+        public Action<object> Action { get; set; }
+        public ManualResetEvent ManualResetEvent { get; set; }
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using Nito.AsyncEx;
+
+namespace CyneVik;
+
+public class IniHelper
+{
+    private static IniInstance iNIParser;
+
+    public static void SetConfig(string filename)
+    {
+        iNIParser = new IniInstance(filename);
+    }
+
+    public static string Get(string key)
+    {
+        return iNIParser.Get("Config", key, "");
+    }
+
+    public static string Get(string key, string def)
+    {
+        return iNIParser.Get("Config", key, def);
+    }
+
+    public static void Set(string key, string value)
+    {
+        iNIParser.Set("Config", key, value);
+    }
+
+    public static T? Get<T>(string key, T? def = default(T?))
+    {
+        try
+        {
+            var value = Get(key, null);
+            if (value == null)
+            {
+                return def;
+            }
+
+            return (T)Convert.ChangeType(value, typeof(T));
+        }
+        catch
+        {
+            return def;
+        }
+    }
+}

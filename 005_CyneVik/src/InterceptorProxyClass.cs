@@ -1,0 +1,8 @@
+using System.Collections.Concurrent;
+using Nito.AsyncEx;
+
+namespace CyneVik;
+
+public class InterceptorProxyClass
+{
+}

@@ -1,0 +1,22 @@
+using System;
+using Newtonsoft.Json;
+
+namespace CyneVik;
+
+public class InterfaceJsonConverter2<TConcrete, TInterface> : JsonConverter
+{
+    public override bool CanConvert(Type objectType)
+    {
+        if (!objectType.IsInterface)
+        {
+            return false;
+        }
+
+        return typeof(TInterface) == objectType;
+    }
+
+    public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+        => serializer.Deserialize<TConcrete>(reader);
+
+    public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => serializer.Serialize(writer, value);
+}

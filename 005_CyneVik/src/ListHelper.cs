@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace CyneVik
+{
+    public class ListHelper
+    {
+
+        /// <summary>
+        /// 列表随机排序
+        /// </summary>
+        /// <param name="inputList"></param>
+        /// <returns></returns>
+        public static List<T> GetRandomList<T>(List<T> inputList)
+        {
+            #region 列表随机排序
+            T[] t = new T[inputList.Count];
+            inputList.CopyTo(t);//使数组中的元素和List中的元素一样
+            List<T> t2 = new List<T>();
+            t2.AddRange(t);
+            List<T> t3 = new List<T>();
+            Random rd = new Random(DateTime.Now.Millisecond);
+
+            while (t2.Count > 0)
+            {
+                int index = rd.Next(t2.Count);//索引是有规律的,取到随机数之后并未改变其他索引范围 ~不会有相同数
+                T selectFile = t2[index];
+                t2.Remove(selectFile);
+                t3.Add(selectFile);
+            }
+            return t3;
+            #endregion
+        }
+
+        /// <summary>
+        /// 分页
+        /// </summary>
+        /// <typeparam name="T"></typeparam>
+        /// <param name="list"></param>
+        /// <param name="pageIndex">页索引</param>
+        /// <param name="pageSize">每页数</param>
+        /// <returns></returns>
+        public static List<T> ToPageList<T>(List<T> list, int pageIndex, int pageSize)
+        {
+            int totalPage = (int)Math.Ceiling(Convert.ToDecimal(list.Count) / pageSize);
+            if (totalPage >= (pageIndex))
+            {
+                var newList = list.Skip((pageIndex - 1) * pageSize).Take(pageSize).ToList();
+                return newList;
+            }
+            else
+            {
+                return new List<T>();
+            }
+        }
+    }
+}

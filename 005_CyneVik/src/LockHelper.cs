@@ -1,0 +1,258 @@
+using NLog;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace CyneVik
+{
+    /// <summary>
+    /// 加锁帮助类
+    /// </summary>
+    public class LockHelper
+    {
+        #region 内部变量
+        /// <summary>
+        /// 记录锁
+        /// </summary>
+        private static readonly ConcurrentDictionary<string, LockObject> _lockObjects = new ConcurrentDictionary<string, LockObject>();
+        /// <summary>
+        /// 日志
+        /// </summary>
+        private static readonly ILogger _log = LogManager.GetLogger("锁帮助类");
+        /// <summary>
+        /// 记录移除异常时间
+        /// </summary>
+        private static DateTime _lastRemoveDateTime = DateTime.Now.AddHours(1);
+
+        /// <summary>
+        /// 移除锁定
+        /// </summary>
+        private static readonly Nito.AsyncEx.AsyncLock _removeLockObject = new Nito.AsyncEx.AsyncLock();
+
+
+        #endregion
+
+        #region 帮助方法
+        /// <summary>
+        /// 移除超时锁
+        /// </summary>
+        private static void RemoveTimeoutLockObject()
+        {
+            if (_lockObjects.IsEmpty)
+            {
+                return;
+            }
+            //异常时间未到，不执行处理
+            if (DateTime.Now < _lastRemoveDateTime)
+            {
+                return;
+            }
+            using (_removeLockObject.Lock())
+            {
+                //异常时间未到，不执行处理
+                if (DateTime.Now < _lastRemoveDateTime)
+                {
+                    return;
+                }
+                var keys = _lockObjects.Values.Where(w => (DateTime.Now - w.UpdateDateTime).TotalMinutes >= 60)
+                    .Select(s => s.Key).ToList();
+                foreach (var key in keys)
+                {
+                    _lockObjects.TryRemove(key, out LockObject val);
+                }
+                _lastRemoveDateTime = DateTime.Now.AddHours(1);
+            }
+        }
+
+        /// <summary>
+        /// 移除超时锁
+        /// </summary>
+        private static async System.Threading.Tasks.Task RemoveTimeoutLockObjectAsync()
+        {
+            if (_lockObjects.IsEmpty)
+            {
+                return;
+            }
+            //异常时间未到，不执行处理
+            if (DateTime.Now < _lastRemoveDateTime)
+            {
+                return;
+            }
+            using (await _removeLockObject.LockAsync())
+            {
+                //异常时间未到，不执行处理
+                if (DateTime.Now < _lastRemoveDateTime)
+                {
+                    return;
+                }
+                var keys = _lockObjects.Values.Where(w => (DateTime.Now - w.UpdateDateTime).TotalMinutes >= 60)
+                    .Select(s => s.Key).ToList();
+                foreach (var key in keys)
+                {
+                    _lockObjects.TryRemove(key, out LockObject val);
+                }
+                _lastRemoveDateTime = DateTime.Now.AddHours(1);
+            }
+        }
+        #endregion
+
+        #region 加锁处理
+        public static object Lock(string key, Func<object> action)
+        {
+            RemoveTimeoutLockObject();
+            while (true)
+            {
+                if (_lockObjects.TryGetValue(key, out LockObject lockObject))
+                {
+                    lockObject.UpdateDateTime = DateTime.Now;
+                    using (lockObject.LockResult.Lock())
+                    {
+                        try
+                        {
+                            return action?.Invoke();
+                        }
+                        catch (Exception ex)
+                        {
+                            _log.Error(ex, key);
+                            throw;
+                        }
+                    }
+                }
+                else
+                {
+                    _lockObjects.TryAdd(key, new LockObject { Key = key, LockResult = new Nito.AsyncEx.AsyncLock(), UpdateDateTime = DateTime.Now });
+                }
+            }
+        }
+
+        public static void Lock(string key, Action action)
+        {
+            RemoveTimeoutLockObject();
+            while (true)
+            {
+                if (_lockObjects.TryGetValue(key, out LockObject lockObject))
+                {
+                    lockObject.UpdateDateTime = DateTime.Now;
+                    using (lockObject.LockResult.Lock())
+                    {
+                        try
+                        {
+                            action?.Invoke();
+                            break;
+                        }
+                        catch (Exception ex)
+                        {
+                            _log.Error(ex, key);
+                            throw;
+                        }
+                    }
+                }
+                else
+                {
+                    _lockObjects.TryAdd(key, new LockObject { Key = key, LockResult = new Nito.AsyncEx.AsyncLock(), UpdateDateTime = DateTime.Now });
+                }
+            }
+        }
+
+        public static T Lock<T>(string key, Func<T> action)
+        {
+            RemoveTimeoutLockObject();
+            while (true)
+            {
+                if (_lockObjects.TryGetValue(key, out LockObject lockObject))
+                {
+                    lockObject.UpdateDateTime = DateTime.Now;
+                    using (lockObject.LockResult.Lock())
+                    {
+                        try
+                        {
+                            return action.Invoke();
+                        }
+                        catch (Exception ex)
+                        {
+                            _log.Error(ex, key);
+                            throw;
+                        }
+                    }
+                }
+                else
+                {
+                    _lockObjects.TryAdd(key, new LockObject { Key = key, LockResult = new Nito.AsyncEx.AsyncLock(), UpdateDateTime = DateTime.Now });
+                }
+            }
+        }
+        #endregion
+
+        #region 异步加锁处理
+        public static async System.Threading.Tasks.Task LockAsync(string key, Func<System.Threading.Tasks.Task> func)
+        {
+            await RemoveTimeoutLockObjectAsync();
+            while (true)
+            {
+                if (_lockObjects.TryGetValue(key, out LockObject lockObject))
+                {
+                    lockObject.UpdateDateTime = DateTime.Now;
+                    using (await lockObject.LockResult.LockAsync())
+                    {
+                        try
+                        {
+                            await func.Invoke();
+                            break;
+                        }
+                        catch (Exception ex)
+                        {
+                            _log.Error(ex, key);
+                            throw;
+                        }
+                    }
+                }
+                else
+                {
+                    _lockObjects.TryAdd(key, new LockObject { Key = key, LockResult = new Nito.AsyncEx.AsyncLock(), UpdateDateTime = DateTime.Now });
+                }
+            }
+        }
+
+        public static async System.Threading.Tasks.Task<T> LockAsync<T>(string key, Func<System.Threading.Tasks.Task<T>> action)
+        {
+            await RemoveTimeoutLockObjectAsync();
+            while (true)
+            {
+                if (_lockObjects.TryGetValue(key, out LockObject lockObject))
+                {
+                    lockObject.UpdateDateTime = DateTime.Now;
+                    using (await lockObject.LockResult.LockAsync())
+                    {
+                        try
+                        {
+                            return await action.Invoke();
+                        }
+                        catch (Exception ex)
+                        {
+                            _log.Error(ex, key);
+                            throw;
+                        }
+                    }
+                }
+                else
+                {
+                    _lockObjects.TryAdd(key, new LockObject { Key = key, LockResult = new Nito.AsyncEx.AsyncLock(), UpdateDateTime = DateTime.Now });
+                }
+            }
+        }
+        #endregion
+        /// <summary>
+        /// 锁定关系
+        /// </summary>
+        private class LockObject
+        {
+            public string Key { get; set; }
+            public Nito.AsyncEx.AsyncLock LockResult { get; set; }
+            /// <summary>
+            /// 最后一次锁的时间
+            /// </summary>
+            public DateTime UpdateDateTime { get; set; }
+        }
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+
+namespace CyneVik
+{
+    public class MathHelper
+    {
+
+        /// <summary>
+        /// 中式四舍五入（即解决 银行家算法的 四舍六入）
+        /// </summary>
+        /// <param name="value"></param>
+        /// <param name="decimals"></param>
+        /// <returns></returns>
+        public static double ChinaRound(double value, int decimals)
+        {
+            if (value < 0)
+            {
+                double result = Math.Round(value + (5 / Math.Pow(10, (decimals + 1))), decimals, MidpointRounding.AwayFromZero);
+                return result;
+            }
+            else
+            {
+                double result = Math.Round(value, decimals, MidpointRounding.AwayFromZero);
+                return result;
+            }
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.WebSockets;
+
+namespace CyneVik
+{
+    /// <summary>
+    /// MessageId去重帮助类
+    /// </summary>
+    public class MessageIdDistinctHelper
+    {
+        private ConcurrentDictionary<string, DateTime> _MegIdCache = new ConcurrentDictionary<string, DateTime>();
+        /// <summary>
+        /// 构造
+        /// </summary>
+        /// <param name="overdueMinute"></param>
+        public MessageIdDistinctHelper(int overdueMinute = 5)
+        {
+            OverdueMinute = overdueMinute;
+        }
+
+        private int OverdueMinute { get; set; }
+        private static readonly object _lock = new object();
+        /// <summary>
+        /// 是否重复消息
+        /// </summary>
+        /// <param name="msgId"></param>
+        /// <returns></returns>
+        public bool IsDistinct(string msgId)
+        {
+            if (!string.IsNullOrWhiteSpace(msgId))
+            {
+                if (_MegIdCache.TryGetValue(msgId, out DateTime oldValue))
+                {
+                    return true;
+                }
+                if (_MegIdCache.Count > 100000)
+                {
+                    lock (_lock)
+                    {
+                        if (_MegIdCache.Count > 100000)
+                        {
+                            var result = _MegIdCache
+                                .Where(s => s.Value > DateTime.Now)
+                                .ToDictionary(f => f.Key, z => z.Value);
+                            _MegIdCache = new ConcurrentDictionary<string, DateTime>(result);
+                        }
+                    }
+                }
+                if (!_MegIdCache.TryAdd(msgId, DateTime.Now.AddMinutes(OverdueMinute)))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+    }
+}
