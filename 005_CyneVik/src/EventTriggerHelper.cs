@@ -17,7 +17,7 @@ public class EventTriggerHelper
     public void Bind(object target, Action<EventInfo>? action = null)
     {
         var type = target.GetType();
-        Bind(type, null);
+        Bind(type, action);
     }
 
     public void Bind(Type targetType, Action<EventInfo>? action = null)

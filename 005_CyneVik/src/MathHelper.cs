@@ -15,7 +15,7 @@ namespace CyneVik
         {
             if (value < 0)
             {
-                double result = Math.Round(value + (5 / Math.Pow(10, (decimals + 1))), decimals, MidpointRounding.AwayFromZero);
+                double result = Math.Floor(value * Math.Pow(10, decimals) + 0.5) / Math.Pow(10, decimals);
                 return result;
             }
             else
