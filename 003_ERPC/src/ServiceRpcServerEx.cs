@@ -4,7 +4,7 @@ using System.Reflection;
 using ERPC.ERPC;
 using ERPC.ERPC.Helper;
 using ERPC.ERPC.RpcFunctionExecuteServices;
-using ERPC.Helper;
+using CyneVik;
 
 namespace ERPC
 {

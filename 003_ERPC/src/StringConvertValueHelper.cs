@@ -1,5 +1,5 @@
 using System;
-using ERPC.Helper;
+using CyneVik;
 
 namespace ERPC
 {
