@@ -16,6 +16,7 @@ namespace ERPC.Extras.WCF.WCFServer
             if (clientRpcConnection != null)
             {
                 clientRpcConnection.OnClose?.Invoke();
+                (clientRpcConnection.RobotService as ICommunicationObject)?.Abort();
                 clientRpcConnection = null;
             }
             if (instanceContext != null)
