@@ -1,0 +1,52 @@
+using System;
+using System.Threading;
+using ERPC;
+using ERPC.Extras.WCF;
+using ERPC.Extras.WCF.Data;
+using ZYAPPShareLibrary;
+
+namespace Example;
+
+/// <summary>
+/// 示例：扮演调用方
+/// </summary>
+public static class Program
+{
+    private class FunctionService : IZyAppFunctionServiceApi
+    {
+        public string SendCommand(string command, string data) => $"{command.ToUpperInvariant()}({data}) at {Environment.MachineName}";
+    }
+
+    public static int Main(string[] args)
+    {
+        switch (args.Length > 0 ? args[0] : "")
+        {
+            case "server" when args.Length == 2:
+                var server = new WCFSimpleRpcServer(new WCFConnectConfig { Url = args[1], Id = "example" });
+                server.ConnectInitialize += (s, e) => e.ERpcServer.AddProvideApi<IZyAppFunctionServiceApi>(new FunctionService());
+                server.Open += (s, e) => Console.WriteLine("open " + e.Id);
+                server.Close += (s, e) => Console.WriteLine("close " + e.Id);
+                server.Start();
+                Console.WriteLine("listening " + args[1] + ", Enter stops");
+                Console.ReadLine();
+                server.Stop();
+                return 0;
+            case "client" when args.Length == 4:
+                var client = new WCFSimpleRpcClient(new WCFConnectClientConfig { Url = args[1], Id = Guid.NewGuid().ToString("N") });
+                var connected = new ManualResetEventSlim();
+                client.ConnectSuccess += (s, e) => connected.Set();
+                client.Start();
+                if (!connected.Wait(30000))
+                {
+                    Console.Error.WriteLine("no connection to " + args[1]);
+                    return 1;
+                }
+                Console.WriteLine(client.GetERpcServer().UseApi<IZyAppFunctionServiceApi>().SendCommand(args[2], args[3]));
+                client.Stop();
+                return 0;
+            default:
+                Console.Error.WriteLine("usage: Example.exe server URL | client URL COMMAND DATA");
+                return 2;
+        }
+    }
+}
