@@ -85,7 +85,7 @@ namespace UpdaterLibrarySharedProject
                 {
                     buffer.Write(new byte[] { 1, 1 });
                     string path1 = file.Replace(dir, "");
-                    if (path1.StartsWith("\\"))
+                    if (path1.StartsWith("\\") || path1.StartsWith("/"))
                     {
                         path1 = path1.Remove(0, 1);
                     }
