@@ -3,6 +3,8 @@ using System.Threading;
 using ERPC;
 using ERPC.Extras.WCF;
 using ERPC.Extras.WCF.Data;
+using UpdaterLibrary;
+using UpdaterLibrarySharedProject;
 using ZYAPPShareLibrary;
 
 namespace Example;
@@ -44,8 +46,17 @@ public static class Program
                 Console.WriteLine(client.GetERpcServer().UseApi<IZyAppFunctionServiceApi>().SendCommand(args[2], args[3]));
                 client.Stop();
                 return 0;
+            case "update" when args.Length == 3:
+                var updater = new UpdaterService(args[1], args[2]);
+                var latest = updater.GetLatestVersionInfo();
+                Console.WriteLine(latest == null ? "no version" : $"latest {latest.Version} ({latest.Time}): {latest.Context}");
+                Console.Write(new UpdateHelper(args[1], args[2]).GetHistoryContxt());
+                Console.WriteLine("needs update: " + updater.IsUpdate());
+                Console.WriteLine("updater ready: " + updater.InitUpdate());
+                updater.StartUpdate(isSkipProcess: false);
+                return 0;
             default:
-                Console.Error.WriteLine("usage: Example.exe server URL | client URL COMMAND DATA");
+                Console.Error.WriteLine("usage: Example.exe server URL | client URL COMMAND DATA | update URL DIR");
                 return 2;
         }
     }
