@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using CyneVik;
+using CyneVik.Oem;
 using System.Threading;
 using ERPC;
 using ERPC.Extras.WCF;
@@ -55,8 +58,19 @@ public static class Program
                 Console.WriteLine("updater ready: " + updater.InitUpdate());
                 updater.StartUpdate(isSkipProcess: false);
                 return 0;
+            case "oem" when args.Length == 4:
+                ReplaceProgramExeHelper.ReplaceExeProgram(args[1], args[2], args[3]);
+                foreach (var file in Directory.Exists(args[3]) ? Directory.GetFiles(args[3]) : new string[0])
+                {
+                    Console.WriteLine(Path.GetFileName(file));
+                }
+                return 0;
+            case "ip":
+                var ip = IpUtil.QueryInternetIpV2();
+                Console.WriteLine($"{ip} inner: {!string.IsNullOrEmpty(ip) && IpUtil.IsInnerIp(ip)}");
+                return 0;
             default:
-                Console.Error.WriteLine("usage: Example.exe server URL | client URL COMMAND DATA | update URL DIR");
+                Console.Error.WriteLine("usage: Example.exe server URL | client URL COMMAND DATA | update URL DIR | oem OEMID APPNAME DIR | ip");
                 return 2;
         }
     }

@@ -1,6 +1,7 @@
 // Stand-in web server (not the real update, OEM or IP query servers): serves the files of a folder on
 // 127.0.0.1. A plain request "GET /a/b" is served from FOLDER/a/b; a request sent through a proxy
 // ("GET http://host/a/b") from FOLDER/host/a/b. Repeated slashes are taken as one; what is missing is a 404.
+// The IP query path /api/client/getip answers the caller's own address, as seen on the connection.
 using System;
 using System.IO;
 using System.Net;
@@ -51,8 +52,10 @@ public static class Program
 
             path = Regex.Replace(Uri.UnescapeDataString(path), "/+", "/");
             var file = Path.Combine(folder, path.TrimStart('/'));
-            var found = File.Exists(file);
-            var body = found ? File.ReadAllBytes(file) : Encoding.UTF8.GetBytes("not found");
+            var isIpQuery = path.EndsWith("/api/client/getip");
+            var found = isIpQuery || File.Exists(file);
+            var body = isIpQuery ? Encoding.UTF8.GetBytes(((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString())
+                : found ? File.ReadAllBytes(file) : Encoding.UTF8.GetBytes("not found");
             Console.WriteLine($"{(found ? 200 : 404)} {target}");
             var head = Encoding.ASCII.GetBytes($"HTTP/1.1 {(found ? "200 OK" : "404 Not Found")}\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n");
             stream.Write(head, 0, head.Length);
