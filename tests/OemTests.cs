@@ -106,5 +106,6 @@ public class OemTests : IClassFixture<ProxyServer>
         Assert.False(IpUtil.IsInnerIp("172.32.0.1"));
         Assert.False(IpUtil.IsInnerIp("8.8.8.8"));
         Assert.Equal(16909060UL, IpUtil.Ip2Ulong("1.2.3.4"));
+        Assert.All(IpUtil.GetIpV4(), ip => Assert.True(ip.ValidateIPAddress()));
     }
 }

@@ -111,6 +111,11 @@ public class RpcTests : IClassFixture<RpcFixture>
         var response = Call("echo", "你好 hello");
         Assert.True(response.IsSuccess, response.Message);
         Assert.Equal("你好 hello", response.Results.Single().GetText());
+
+        ServerRpc.AddExecuteService("temporary", r => new RpcResponse { IsSuccess = true });
+        Assert.True(Call("temporary", "x").IsSuccess);
+        ServerRpc.RemoveExecuteService("temporary");
+        Assert.False(Call("temporary", "x").IsSuccess);
     }
 
     [Fact]
