@@ -33,7 +33,10 @@ public static class Program
                 server.Close += (s, e) => Console.WriteLine("close " + e.Id);
                 server.Start();
                 Console.WriteLine("listening " + args[1] + ", Enter stops");
-                Console.ReadLine();
+                if (Console.ReadLine() == null)
+                {
+                    Thread.Sleep(Timeout.Infinite);
+                }
                 server.Stop();
                 return 0;
             case "client" when args.Length == 4:
