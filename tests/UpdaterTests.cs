@@ -1,4 +1,3 @@
-extern alias UpdaterStub;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

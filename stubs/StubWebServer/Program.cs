@@ -43,7 +43,8 @@ public static class Program
             {
             }
 
-            var target = requestLine.Split(' ').Length > 1 ? requestLine.Split(' ')[1] : "/";
+            var parts = requestLine.Split(' ');
+            var target = parts.Length > 1 ? parts[1] : "/";
             var path = target.Split('?')[0];
             if (Uri.TryCreate(path, UriKind.Absolute, out var uri) && uri.Scheme.StartsWith("http"))
             {

@@ -19,19 +19,7 @@ public class MyAsyncEventWaitHandle
     /// <summary>
     /// 等待事件，超时返回 false
     /// </summary>
-    public bool WaitOne(int millisecondsTimeout)
-    {
-        using var cts = new CancellationTokenSource(millisecondsTimeout);
-        try
-        {
-            _event.Wait(cts.Token);
-            return true;
-        }
-        catch (OperationCanceledException)
-        {
-            return _event.IsSet;
-        }
-    }
+    public bool WaitOne(int millisecondsTimeout) => WaitOneAsync(millisecondsTimeout).GetAwaiter().GetResult();
 
     /// <summary>
     /// 异步等待事件，超时返回 false
@@ -41,7 +29,7 @@ public class MyAsyncEventWaitHandle
         using var cts = new CancellationTokenSource(millisecondsTimeout);
         try
         {
-            await _event.WaitAsync(cts.Token);
+            await _event.WaitAsync(cts.Token).ConfigureAwait(false);
             return true;
         }
         catch (OperationCanceledException)
