@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using CyneVik;
@@ -111,6 +112,10 @@ public class CyneVikTests
         Assert.Equal("2", ini.Get("Other", "y", ""));
         Assert.Equal("def", ini.Get("Config", "name", "def"));
         Assert.Equal("def", new IniInstance(path + ".missing").Get("Config", "name", "def"));
+        ini.ReadEncoding = ini.SaveEncoding = Encoding.GetEncoding("GB2312");
+        ini.Set("S", "k", "中文");
+        Assert.Contains("k=中文", File.ReadAllLines(path, ini.SaveEncoding));
+        Assert.Equal("中文", ini.Get("S", "k", ""));
 
         IniHelper.SetConfig(TempFile("[Config]\nport=81\n"));
         IniHelper.Set("host", "h");

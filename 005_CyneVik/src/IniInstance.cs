@@ -36,7 +36,7 @@ public class IniInstance
                 return def;
             }
 
-            var lines = File.ReadAllLines(_path);
+            var lines = File.ReadAllLines(_path, ReadEncoding);
             for (int i = 0; i < lines.Length; i++)
             {
                 var item = lines[i];
