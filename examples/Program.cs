@@ -58,7 +58,13 @@ public static class Program
                 Console.WriteLine(latest == null ? "no version" : $"latest {latest.Version} ({latest.Time}): {latest.Context}");
                 Console.Write(new UpdateHelper(args[1], args[2]).GetHistoryContxt());
                 Console.WriteLine("needs update: " + updater.IsUpdate());
-                Console.WriteLine("updater ready: " + updater.InitUpdate());
+                var ready = updater.InitUpdate();
+                Console.WriteLine("updater ready: " + ready);
+                if (!ready)
+                {
+                    Console.Error.WriteLine("no updater at " + args[1] + ", nothing started");
+                    return 1;
+                }
                 updater.StartUpdate(isSkipProcess: false);
                 return 0;
             case "oem" when args.Length == 4:
