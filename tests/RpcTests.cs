@@ -214,10 +214,7 @@ public class RpcTests : IClassFixture<RpcFixture>
 
     private static System.Diagnostics.Process StartExampleServer(string url)
     {
-        var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"Example.exe server {url}")
-        {
-            UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
-        });
+        var process = UpdateSite.StartProcess("Example.exe", $"server {url}");
         Assert.StartsWith("listening", process.StandardOutput.ReadLine());
         return process;
     }
