@@ -26,6 +26,11 @@ public class CyneVikTests
         public DateTime When { get; set; }
         public Color Color { get; set; }
         public Inner Inner { get; set; }
+        public int? Count { get; set; }
+        public float Ratio { get; set; }
+        public Guid Key { get; set; }
+        public List<string> Tags { get; set; }
+        public decimal Price { get; set; }
     }
 
     public interface IShape { int Sides { get; set; } }
@@ -58,6 +63,8 @@ public class CyneVikTests
         Assert.Null(JsonHelper.Deserialize<List<int>>("not json"));
         Assert.Null(JsonHelper.Serialize(null));
         Assert.Equal("abc", JsonHelper.ArrayDeserialize(JsonHelper.ObjectSerialze("abc")));
+        Assert.Equal(new List<int> { 1, 2 }, JsonHelper.ArrayDeserialize(JsonHelper.ObjectSerialze(new List<int> { 1, 2 })));
+        Assert.Throws<System.Runtime.Serialization.SerializationException>(() => JsonHelper.ArrayDeserialize(JsonHelper.ObjectSerialze(new System.Collections.Hashtable())));
         Assert.Equal(3, (int)JsonHelper.JObjectParse("{\"n\":3}")["n"]);
         var ex = Assert.Throws<Exception>(() => JsonHelper.JObjectParse("[1]"));
         Assert.Contains("[1]", ex.Message);
@@ -81,10 +88,14 @@ public class CyneVikTests
         Assert.Equal(new DateTime(2023, 11, 14, 22, 13, 20, DateTimeKind.Utc), target.When.ToUniversalTime());
         Assert.Equal(Color.Blue, target.Color);
         Assert.Equal(4, target.Inner.Count);
+        JsonToObjectHelper.CopyToObj(JObject.Parse("{\"Count\":5,\"Ratio\":1.5,\"Key\":\"0f8fad5b-d9cb-469f-a165-70867728950e\",\"Tags\":[\"a\",\"b\"]}"), target);
+        Assert.Equal((5, 1.5f, new Guid("0f8fad5b-d9cb-469f-a165-70867728950e")), (target.Count, target.Ratio, target.Key));
+        Assert.Equal(new List<string> { "a", "b" }, target.Tags);
 
-        var form = new NameValueCollection { { "Color", "1" }, { "When", "2020-01-02" } };
+        var form = new NameValueCollection { { "Color", "1" }, { "When", "2020-01-02" }, { "Price", "2.5" }, { "Count", "7" } };
         JsonToObjectHelper.CopyToObj(form, target);
         Assert.Equal(Color.Green, target.Color);
+        Assert.Equal((2.5m, 7), (target.Price, target.Count));
         Assert.Equal(new DateTime(2020, 1, 2), target.When);
         Assert.Throws<Exception>(() => JsonToObjectHelper.CopyToObj(new NameValueCollection { { "Flag", "maybe" } }, target));
     }
@@ -112,6 +123,8 @@ public class CyneVikTests
         Assert.Equal("2", ini.Get("Other", "y", ""));
         Assert.Equal("def", ini.Get("Config", "name", "def"));
         Assert.Equal("def", new IniInstance(path + ".missing").Get("Config", "name", "def"));
+        new IniInstance(path + ".new").Set("New", "k", "v");
+        Assert.Equal(new[] { "[New]", "k=v" }, File.ReadAllLines(path + ".new"));
         ini.ReadEncoding = ini.SaveEncoding = Encoding.GetEncoding("GB2312");
         ini.Set("S", "k", "中文");
         Assert.Contains("k=中文", File.ReadAllLines(path, ini.SaveEncoding));
@@ -190,6 +203,19 @@ public class CyneVikTests
         Assert.Equal(1, most);
         Assert.Equal(new[] { 0, 0 }, results);
         Assert.Throws<InvalidOperationException>(() => LockHelper.Lock<int>("lock-key", () => throw new InvalidOperationException()));
+
+        // An hour later the cleanup runs: a lock that is still held stays in force.
+        var held = new ManualResetEventSlim();
+        var release = new ManualResetEventSlim();
+        var holder = Task.Factory.StartNew(() => LockHelper.Lock("old-key", () => { held.Set(); release.Wait(); }), TaskCreationOptions.LongRunning);
+        Assert.True(held.Wait(5000));
+        var entry = ((System.Collections.IDictionary)typeof(LockHelper).GetField("_lockObjects", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))["old-key"];
+        entry.GetType().GetProperty("UpdateDateTime").SetValue(entry, DateTime.Now.AddHours(-2));
+        typeof(LockHelper).GetField("_lastRemoveDateTime", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.Now.AddHours(-1));
+        var second = Task.Factory.StartNew(() => LockHelper.Lock("old-key", () => { }), TaskCreationOptions.LongRunning);
+        Assert.False(second.Wait(300));
+        release.Set();
+        await Task.WhenAll(holder, second);
     }
 
     [Fact]
@@ -199,6 +225,10 @@ public class CyneVikTests
         var copy = source + ".copy";
         Assert.True(FileHelper.CopyFile(source, copy));
         Assert.False(FileHelper.CopyFile(source, copy));
+        using (new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read))
+        {
+            Assert.True(FileHelper.CopyFile(source, copy, true));
+        }
         Assert.Throws<Exception>(() => FileHelper.CopyFile("", copy));
         Assert.False(FileHelper.CopyFile(source + ".missing", copy, true, false));
         Assert.Equal("5d41402abc4b2a76b9719d911017c592", Md5Helper.GetMD5HashFromFile(copy));

@@ -73,7 +73,7 @@ public class EventTriggerHelper
 
     public void EventExecuteEvent(object sender, EventArgs e)
     {
-        EventExecuteAction?.Invoke(sender.ToString(), e);
+        EventExecuteAction?.Invoke(sender?.ToString(), e);
     }
 
 

@@ -20,7 +20,12 @@ public class EventWaitHandleHelper
 
         var item = objectPoolEventWaitHandles.Allocate();
         item.Reset();
-        _events.TryAdd(key, item);
+        if (!_events.TryAdd(key, item))
+        {
+            objectPoolEventWaitHandles.Free(item);
+            return Get(key);
+        }
+
         return item;
     }
 

@@ -38,7 +38,7 @@ public class FileHelper
                 return false;
             }
 
-            using (FileStream sourceStream = new(sourceFilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+            using (FileStream sourceStream = new(sourceFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 using (FileStream destinationStream = new(destinationFilePath, FileMode.Create, FileAccess.Write))
                 {

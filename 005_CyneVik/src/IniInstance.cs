@@ -88,7 +88,7 @@ public class IniInstance
         using (_asyncLock.Lock())
         {
             var lines = new List<string>();
-            using (var sr = new StreamReader(_path, ReadEncoding))
+            using (var sr = File.Exists(_path) ? new StreamReader(_path, ReadEncoding) : StreamReader.Null)
             {
                 var line = "";
                 while ((line = sr.ReadLine()) != null)
@@ -167,6 +167,7 @@ public class IniInstance
 
     public bool SetAnnotation(string section, string key, bool isAnnotation)
     {
+        using var _ = _asyncLock.Lock();
         if (!File.Exists(_path))
         {
             return false;

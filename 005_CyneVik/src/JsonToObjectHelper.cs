@@ -1,6 +1,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Specialized;
+using System.ComponentModel;
 using System.Reflection;
 using System.Text.RegularExpressions;
 
@@ -124,9 +125,13 @@ namespace CyneVik
                                 _prop.SetValue(_obj, coverValue, null);
                             }
                         }
-                        else
+                        else if (_prop.PropertyType.IsAssignableFrom(typeof(string)))
                         {
                             _prop.SetValue(_obj, dictionary[_prop.Name], null);
+                        }
+                        else
+                        {
+                            _prop.SetValue(_obj, TypeDescriptor.GetConverter(_prop.PropertyType).ConvertFromString(dictionary[_prop.Name]), null);
                         }
                     }
                     catch (Exception ex)
@@ -267,6 +272,10 @@ namespace CyneVik
                                 var coverValue = Enum.Parse(_prop.PropertyType, enumValue);
                                 _prop.SetValue(_obj, coverValue, null);
                             }
+                        }
+                        else if (dictionary[_prop.Name].Type != JTokenType.Object && dictionary[_prop.Name].Type != JTokenType.Null)
+                        {
+                            _prop.SetValue(_obj, dictionary[_prop.Name].ToObject(_prop.PropertyType), null);
                         }
                         else
                         {

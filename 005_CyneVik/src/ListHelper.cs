@@ -20,13 +20,13 @@ namespace CyneVik
             List<T> t2 = new List<T>();
             t2.AddRange(t);
             List<T> t3 = new List<T>();
-            Random rd = new Random(DateTime.Now.Millisecond);
+            Random rd = new Random(Guid.NewGuid().GetHashCode());
 
             while (t2.Count > 0)
             {
                 int index = rd.Next(t2.Count);//索引是有规律的,取到随机数之后并未改变其他索引范围 ~不会有相同数
                 T selectFile = t2[index];
-                t2.Remove(selectFile);
+                t2.RemoveAt(index);
                 t3.Add(selectFile);
             }
             return t3;

@@ -59,7 +59,17 @@ namespace CyneVik
                     .Select(s => s.Key).ToList();
                 foreach (var key in keys)
                 {
-                    _lockObjects.TryRemove(key, out LockObject val);
+                    //只移除此刻无人持有或等待的锁
+                    try
+                    {
+                        using (_lockObjects[key].LockResult.Lock(new System.Threading.CancellationToken(true)))
+                        {
+                            _lockObjects.TryRemove(key, out LockObject val);
+                        }
+                    }
+                    catch (OperationCanceledException)
+                    {
+                    }
                 }
                 _lastRemoveDateTime = DateTime.Now.AddHours(1);
             }
@@ -90,7 +100,17 @@ namespace CyneVik
                     .Select(s => s.Key).ToList();
                 foreach (var key in keys)
                 {
-                    _lockObjects.TryRemove(key, out LockObject val);
+                    //只移除此刻无人持有或等待的锁
+                    try
+                    {
+                        using (_lockObjects[key].LockResult.Lock(new System.Threading.CancellationToken(true)))
+                        {
+                            _lockObjects.TryRemove(key, out LockObject val);
+                        }
+                    }
+                    catch (OperationCanceledException)
+                    {
+                    }
                 }
                 _lastRemoveDateTime = DateTime.Now.AddHours(1);
             }
@@ -108,6 +128,11 @@ namespace CyneVik
                     lockObject.UpdateDateTime = DateTime.Now;
                     using (lockObject.LockResult.Lock())
                     {
+                        //拿到锁时它已被清理移除，则重新获取
+                        if (!_lockObjects.TryGetValue(key, out LockObject current) || current != lockObject)
+                        {
+                            continue;
+                        }
                         try
                         {
                             return action?.Invoke();
@@ -136,6 +161,11 @@ namespace CyneVik
                     lockObject.UpdateDateTime = DateTime.Now;
                     using (lockObject.LockResult.Lock())
                     {
+                        //拿到锁时它已被清理移除，则重新获取
+                        if (!_lockObjects.TryGetValue(key, out LockObject current) || current != lockObject)
+                        {
+                            continue;
+                        }
                         try
                         {
                             action?.Invoke();
@@ -165,6 +195,11 @@ namespace CyneVik
                     lockObject.UpdateDateTime = DateTime.Now;
                     using (lockObject.LockResult.Lock())
                     {
+                        //拿到锁时它已被清理移除，则重新获取
+                        if (!_lockObjects.TryGetValue(key, out LockObject current) || current != lockObject)
+                        {
+                            continue;
+                        }
                         try
                         {
                             return action.Invoke();
@@ -195,6 +230,11 @@ namespace CyneVik
                     lockObject.UpdateDateTime = DateTime.Now;
                     using (await lockObject.LockResult.LockAsync())
                     {
+                        //拿到锁时它已被清理移除，则重新获取
+                        if (!_lockObjects.TryGetValue(key, out LockObject current) || current != lockObject)
+                        {
+                            continue;
+                        }
                         try
                         {
                             await func.Invoke();
@@ -224,6 +264,11 @@ namespace CyneVik
                     lockObject.UpdateDateTime = DateTime.Now;
                     using (await lockObject.LockResult.LockAsync())
                     {
+                        //拿到锁时它已被清理移除，则重新获取
+                        if (!_lockObjects.TryGetValue(key, out LockObject current) || current != lockObject)
+                        {
+                            continue;
+                        }
                         try
                         {
                             return await action.Invoke();

@@ -19,7 +19,7 @@ namespace CyneVik
             {
                 using (var file = new FileStream(fileName, FileMode.Open))
                 {
-                    MD5 md5 = new MD5CryptoServiceProvider();
+                    using MD5 md5 = new MD5CryptoServiceProvider();
                     byte[] retVal = md5.ComputeHash(file);
                     StringBuilder sb = new StringBuilder();
                     for (int i = 0; i < retVal.Length; i++)
@@ -42,7 +42,7 @@ namespace CyneVik
         {
             try
             {
-                MD5 md5 = new MD5CryptoServiceProvider();
+                using MD5 md5 = new MD5CryptoServiceProvider();
                 byte[] retVal = md5.ComputeHash(stream);
                 StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < retVal.Length; i++)
@@ -53,7 +53,7 @@ namespace CyneVik
             }
             catch
             {
-                return "";
+                throw;
             }
         }
 
@@ -64,7 +64,7 @@ namespace CyneVik
         public static byte[] MD5(string text)
         {
             var buffer = Encoding.Default.GetBytes(text);
-            var provider = new MD5CryptoServiceProvider();
+            using var provider = new MD5CryptoServiceProvider();
             return provider.ComputeHash(buffer);
         }
 
@@ -81,7 +81,7 @@ namespace CyneVik
 
         public static string MD5ToString16(string s)
         {
-            MD5 md5 = System.Security.Cryptography.MD5.Create();
+            using MD5 md5 = System.Security.Cryptography.MD5.Create();
             var buffer = Encoding.Default.GetBytes(s);
             byte[] data = md5.ComputeHash(buffer);
             //16位

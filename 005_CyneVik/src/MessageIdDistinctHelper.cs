@@ -34,7 +34,8 @@ namespace CyneVik
             {
                 if (_MegIdCache.TryGetValue(msgId, out DateTime oldValue))
                 {
-                    return true;
+                    //已过期的重新计时，视为新消息
+                    return oldValue > DateTime.Now || !_MegIdCache.TryUpdate(msgId, DateTime.Now.AddMinutes(OverdueMinute), oldValue);
                 }
                 if (_MegIdCache.Count > 100000)
                 {
@@ -43,9 +44,13 @@ namespace CyneVik
                         if (_MegIdCache.Count > 100000)
                         {
                             var result = _MegIdCache
-                                .Where(s => s.Value > DateTime.Now)
-                                .ToDictionary(f => f.Key, z => z.Value);
-                            _MegIdCache = new ConcurrentDictionary<string, DateTime>(result);
+                                .Where(s => s.Value <= DateTime.Now)
+                                .ToList();
+                            foreach (var item in result)
+                            {
+                                //只移除未被更新的过期项，并发加入的保留
+                                ((ICollection<KeyValuePair<string, DateTime>>)_MegIdCache).Remove(item);
+                            }
                         }
                     }
                 }

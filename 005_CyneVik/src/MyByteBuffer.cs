@@ -351,9 +351,10 @@ namespace CyneVik
 
         public override string ToString()
         {
-
-            return Format(Buffer);
-
+            var pos = ms.Position;
+            var text = Format(ToArray());
+            ms.Position = pos;
+            return text;
         }
         public void Save(string file)
         {

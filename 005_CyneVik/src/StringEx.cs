@@ -43,8 +43,8 @@ public static class StringEx
     {
         if (string.IsNullOrWhiteSpace(value))
             return 0;
-        // In the default unchecked context the cast keeps the low eight bits, so "300" gives 44.
-        return (byte)Convert.ToInt32(value);
+        // A number outside 0..255 throws OverflowException.
+        return Convert.ToByte(value);
     }
 
     public static bool ToBool(this string value)
