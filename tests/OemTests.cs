@@ -80,6 +80,11 @@ public class OemTests : IClassFixture<ProxyServer>
         ReplaceProgramExeHelper.ReplaceExeProgram("oem1", "Starter", dir);
         Assert.Equal("local", File.ReadAllText(Path.Combine(dir, "licence.dat")));
         Assert.False(File.Exists(Path.Combine(dir, "OemException.log")));
+        using (new FileStream(Path.Combine(dir, "Starter.exe"), FileMode.Open, FileAccess.Read, FileShare.Read))
+        {
+            ReplaceProgramExeHelper.ReplaceExeProgram("oem1", "Starter", dir);
+        }
+        Assert.False(File.Exists(Path.Combine(dir, "OemException.log")));
 
         var missing = Path.Combine(dir, "missing");
         ReplaceProgramExeHelper.ReplaceExeProgram("oem1", "Starter", missing);

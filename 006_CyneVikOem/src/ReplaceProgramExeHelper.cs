@@ -158,8 +158,8 @@ namespace CyneVik.Oem
         {
             try
             {
-                using FileStream file = new(fileName, FileMode.Open);
-                System.Security.Cryptography.MD5 md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
+                using FileStream file = new(fileName, FileMode.Open, FileAccess.Read);
+                using System.Security.Cryptography.MD5 md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
                 byte[] retVal = md5.ComputeHash(file);
                 file.Close();
 
