@@ -87,7 +87,7 @@ namespace ERPC.Extras.WCF
             }
             catch
             {
-
+                IsConnect = false;
             }
         }
 

@@ -127,13 +127,13 @@ namespace ERPC.Extras.WCF
             {
                 return;
             }
+            _eRpcServers.TryAdd(connectInfo.Id, eRpcServer);
             Open?.Invoke(this, new RpcServerConnectOpenEventArgs
             {
                 Id = connectInfo.Id,
                 ERpcServer = eRpcServer,
                 Extra = connectInfo.Extra
             });
-            _eRpcServers.TryAdd(connectInfo.Id, eRpcServer);
         }
         private ServiceHost host = null;
         private ConcurrentDictionary<string, IERpcServer> _eRpcServers = new ConcurrentDictionary<string, IERpcServer>();

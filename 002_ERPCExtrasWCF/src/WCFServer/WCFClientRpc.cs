@@ -92,9 +92,10 @@ namespace ERPC.Extras.WCF.WCFServer
 
                 clientRpcConnection.OnOpen?.Invoke();
                 System.Threading.Thread.Sleep(2000);
+                var context = instanceContext;
                 new Thread(() =>
                 {
-                    while (instanceContext != null)
+                    while (instanceContext == context)
                     {
                         Thread.Sleep(5000);
                         try

@@ -45,7 +45,7 @@ namespace ERPC.Extras.WCF.WCFServer
 
         public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
         {
-            var msg = string.Format("调用'" + error.TargetSite.Name + "' 出错：" + error.ToString());
+            var msg = "调用'" + error.TargetSite.Name + "' 出错：" + error.ToString();
             FaultException fe = new FaultException(msg);
             MessageFault mff = fe.CreateMessageFault();
             fault = Message.CreateMessage(version, mff, fe.Action);

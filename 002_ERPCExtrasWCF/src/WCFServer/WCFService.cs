@@ -32,6 +32,10 @@ namespace ERPC.Extras.WCF.WCFServer
                 {
                     rpcServer?.OnClose?.Invoke();
                 }
+                catch (Exception ex) when (ex is CommunicationException || ex is TimeoutException)
+                {
+                    rpcServer?.OnClose?.Invoke();
+                }
                 catch (Exception ex)
                 {
                    var c= ex.GetType();
@@ -52,6 +56,11 @@ namespace ERPC.Extras.WCF.WCFServer
                 Thread.Sleep(10);
                 WCFRpcConnection.OnOpen?.Invoke();
                 WCFCreateOrRemoveService.Instance.OnAddServer(ServerId, connectInfo, rpcServer);
+                //会话在加入前已关闭，则再移除一次
+                if (_disposed)
+                {
+                    WCFCreateOrRemoveService.Instance.OnRemoveServer(ServerId, Id);
+                }
             });
           
         }
@@ -59,8 +68,14 @@ namespace ERPC.Extras.WCF.WCFServer
         WCFRpcConnection WCFRpcConnection { get; set; }
 
         string Id { get; set; }   
+        private volatile bool _disposed;
         public void Dispose()
         {
+            if (WCFRpcConnection == null)
+            {
+                return;
+            }
+            _disposed = true;
             WCFRpcConnection.OnClose?.Invoke();
             WCFCreateOrRemoveService.Instance.OnRemoveServer(ServerId,Id);
         }
