@@ -116,6 +116,61 @@ public class RpcTests : IClassFixture<RpcFixture>
         Assert.True(Call("temporary", "x").IsSuccess);
         ServerRpc.RemoveExecuteService("temporary");
         Assert.False(Call("temporary", "x").IsSuccess);
+
+        ServerRpc.AddExecuteService("回声", r => new RpcResponse { IsSuccess = true }.AddDataByText(0x01, r.Datas[0].GetText(), r.Datas[0].Fag));
+        var wide = ClientRpc.Request(new RpcRequest { ResourceId = "回声", IsReturnResult = true }.AddDataByText(0x01, "文字", "标记"));
+        Assert.True(wide.IsSuccess, wide.Message);
+        Assert.Equal(("文字", "标记"), (wide.Results.Single().GetText(), wide.Results.Single().Fag));
+    }
+
+    private class LoopConnection : IRpcConnection
+    {
+        public LoopConnection Peer { get; set; }
+        public string ConnectionId { get; set; }
+        public Action<ReceiveBytes> OnMessage { get; set; }
+        public Action OnOpen { get; set; }
+        public Action OnClose { get; set; }
+        public Action<string> OnLog { get; set; }
+        public void Send(byte[] bytes) => Peer.OnMessage(new ReceiveBytes { Bytes = bytes, Count = bytes.Length });
+    }
+
+    [Fact]
+    public void RequestWithNoTimeoutSetWaitsForTheAnswer()
+    {
+        var caller = new LoopConnection();
+        var callee = new LoopConnection { Peer = caller };
+        caller.Peer = callee;
+        var rpc = new ERpcServer(caller, new RpcConfig { Id = "caller", Timeout = 0 });
+        new ERpcServer(callee, new RpcConfig { Id = "callee" }).AddExecuteService("echo", r => { Thread.Sleep(200); return new RpcResponse { IsSuccess = true }; });
+        var response = rpc.Request(new RpcRequest { ResourceId = "echo", IsReturnResult = true });
+        Assert.True(response.IsSuccess, response.Message);
+    }
+
+    [Fact]
+    public void ClientConnectsAgainAfterAFailedAttempt()
+    {
+        var client = new WCFSimpleRpcClient(new WCFConnectClientConfig { Url = _fixture.Url, Id = "retry" });
+        var failed = new ManualResetEventSlim();
+        var connected = new ManualResetEventSlim();
+        client.ConnectPrepare += (s, e) =>
+        {
+            if (failed.IsSet) return;
+            failed.Set();
+            throw new InvalidOperationException("prepare failed");
+        };
+        client.ConnectSuccess += (s, e) => connected.Set();
+        client.Start();
+        Assert.True(failed.Wait(10000));
+        Thread.Sleep(500);
+        client.Start();
+        try
+        {
+            Assert.True(connected.Wait(30000));
+        }
+        finally
+        {
+            client.Stop();
+        }
     }
 
     [Fact]
@@ -200,7 +255,7 @@ public class RpcTests : IClassFixture<RpcFixture>
         var disconnected = new ManualResetEventSlim();
         second.DisconnectConnect += (s, e) => disconnected.Set();
         var rpc = second.GetERpcServer();
-        var pending = System.Threading.Tasks.Task.Run(() => rpc.Request(new RpcRequest { ResourceId = "slow", IsReturnResult = true, Timeout = 20000 }));
+        var pending = System.Threading.Tasks.Task.Factory.StartNew(() => rpc.Request(new RpcRequest { ResourceId = "slow", IsReturnResult = true, Timeout = 20000 }), System.Threading.Tasks.TaskCreationOptions.LongRunning);
         Thread.Sleep(300);
         second.Stop();
         Assert.True(disconnected.Wait(5000));

@@ -188,9 +188,9 @@ namespace ERPC
                     byteBuffer.Write(new byte[] { 0x03 });
                 }
 
-                byteBuffer.Write((UInt16)rpcResponse.RequestId.Length);
+                byteBuffer.Write((UInt16)Encoding.UTF8.GetByteCount(rpcResponse.RequestId));
                 byteBuffer.WriteUTF8String(rpcResponse.RequestId);
-                byteBuffer.Write((UInt16)rpcResponse.ResourceId.Length);
+                byteBuffer.Write((UInt16)Encoding.UTF8.GetByteCount(rpcResponse.ResourceId));
                 byteBuffer.WriteUTF8String(rpcResponse.ResourceId);
                 byteBuffer.Write((UInt16)0);
                 byteBuffer.Write(rpcResponse.Version);
@@ -201,7 +201,7 @@ namespace ERPC
                         byteBuffer.Write(rpcRequestData.CommandId);
                         byteBuffer.Write(rpcRequestData.Type);
                         if (rpcRequestData.Fag == null) rpcRequestData.Fag = "";
-                        byteBuffer.Write((UInt32)rpcRequestData.Fag.Length);
+                        byteBuffer.Write((UInt32)Encoding.UTF8.GetByteCount(rpcRequestData.Fag));
                         if (rpcRequestData.Fag.Length > 0)
                         {
                             byteBuffer.WriteUTF8String(rpcRequestData.Fag);
@@ -338,13 +338,15 @@ namespace ERPC
                 SendPackRequest(request);
                 if (request.Timeout <= 0)
                 {
-                    request.Timeout = _config.Timeout > 0 ? _config.Timeout : request.Timeout;
+                    request.Timeout = _config.Timeout > 0 ? _config.Timeout : 20000;
                 }
                 CancellationTokenSource source;
                 try
                 {
-                    source = new CancellationTokenSource(TimeSpan.FromMilliseconds((request?.Timeout ?? 20000)));
-                    eventWaitHandle.Wait(source.Token);
+                    using (source = new CancellationTokenSource(TimeSpan.FromMilliseconds(request.Timeout)))
+                    {
+                        eventWaitHandle.Wait(source.Token);
+                    }
                 }
                 catch
                 {
@@ -376,6 +378,8 @@ namespace ERPC
             catch (Exception e)
             {
                 OnLog(e);
+                _requestWaits.TryRemove(request.RequestId, out _);
+                _eventWaitHandles.TryRemove(request.RequestId, out _);
                 return new RpcResponse { IsSuccess = false, Message = e.ToString(), RequestId = request.RequestId, ResourceId = request.ResourceId };
             }
         }
@@ -390,9 +394,9 @@ namespace ERPC
             {
                 var byteBuffer = new ERPCByteBuffer(MemoryStream);
                 byteBuffer.Write(new byte[] { 0x01 });
-                byteBuffer.Write((UInt16)request.RequestId.Length);
+                byteBuffer.Write((UInt16)Encoding.UTF8.GetByteCount(request.RequestId));
                 byteBuffer.WriteUTF8String(request.RequestId);
-                byteBuffer.Write((UInt16)request.ResourceId.Length);
+                byteBuffer.Write((UInt16)Encoding.UTF8.GetByteCount(request.ResourceId));
                 byteBuffer.WriteUTF8String(request.ResourceId);
                 if (request.IsReturnResult)
                 {
@@ -412,7 +416,7 @@ namespace ERPC
                         byteBuffer.Write(rpcRequestData.CommandId);
                         byteBuffer.Write(rpcRequestData.Type);
                         if (rpcRequestData.Fag==null) rpcRequestData.Fag = "";
-                        byteBuffer.Write((UInt32)rpcRequestData.Fag.Length);
+                        byteBuffer.Write((UInt32)Encoding.UTF8.GetByteCount(rpcRequestData.Fag));
                         if (rpcRequestData.Fag.Length > 0)
                         {
                             byteBuffer.WriteUTF8String(rpcRequestData.Fag);
