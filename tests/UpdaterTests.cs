@@ -193,12 +193,16 @@ public class UpdaterTests : IClassFixture<UpdateSite>
     {
         var dir = LocalDir(new Dictionary<string, string> { ["x.txt"] = "x", ["deep/er/y.txt"] = "文字 y" });
         var work = UpdateSite.NewDir();
+        File.WriteAllText(Path.Combine(work, "x.gz"), new string('z', 10000));
         ZipUtil.CompressFile(Path.Combine(dir, "x.txt"), Path.Combine(work, "x.gz"));
+        Assert.True(new FileInfo(Path.Combine(work, "x.gz")).Length < 1000);
         ZipUtil.DecompressFile(Path.Combine(work, "x.gz"), Path.Combine(work, "x.txt"));
         Assert.Equal("x", File.ReadAllText(Path.Combine(work, "x.txt")));
         Assert.Throws<FileNotFoundException>(() => ZipUtil.CompressFile(Path.Combine(work, "none"), Path.Combine(work, "none.gz")));
 
         ZipUtil.CompressDir(dir, Path.Combine(work, "pack.data"));
+        Directory.CreateDirectory(Path.Combine(work, "out", "deep", "er"));
+        File.WriteAllText(Path.Combine(work, "out", "deep", "er", "y.txt"), "an older and longer y");
         ZipUtil.DecompressDir(Path.Combine(work, "pack.data"), Path.Combine(work, "out"));
         Assert.Equal("文字 y", File.ReadAllText(Path.Combine(work, "out", "deep", "er", "y.txt")));
 

@@ -126,7 +126,7 @@ namespace UpdaterLibrarySharedProject
         internal string GetUpdateXmlContxt(string version)
         {
             CustomWebClient webClient = new CustomWebClient();
-            return webClient.DownloadString(RootUrl + "/version/u" + version + ".xml");
+            return webClient.DownloadString(RootUrl + "version/u" + version + ".xml");
         }
         public bool Update(string version, Action<string> setStateAction, Func<string, bool> filter)
         {
@@ -240,8 +240,8 @@ namespace UpdaterLibrarySharedProject
                     {
                         tasks.StartThread("下载文件", () =>
                         {
-                            ManualResetEvent eventWait = new ManualResetEvent(false);
-                            CustomWebClient webClient = new CustomWebClient();
+                            using ManualResetEvent eventWait = new ManualResetEvent(false);
+                            using CustomWebClient webClient = new CustomWebClient();
                             Exception downException = null;
                             webClient.DownloadFileCompleted += new AsyncCompletedEventHandler((object sender, AsyncCompletedEventArgs e) =>
                             {

@@ -52,7 +52,12 @@ namespace UpdaterLibrarySharedProject
             if (manualEvents != null && manualEvents.Count > 0)
             {
                 var qArr = manualEvents.ToArray();
-                WaitHandle.WaitAll(qArr);
+                foreach (var manualEvent in qArr)
+                {
+                    manualEvent.WaitOne();
+                    manualEvent.Dispose();
+                }
+                manualEvents.Clear();
             }
         }
     }

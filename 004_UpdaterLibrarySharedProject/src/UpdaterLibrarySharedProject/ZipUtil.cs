@@ -29,7 +29,7 @@ namespace UpdaterLibrarySharedProject
                 {
                     throw new ApplicationException("压缩文件异常!");
                 }
-                outFile = new FileStream(oFile, FileMode.OpenOrCreate, FileAccess.Write);
+                outFile = new FileStream(oFile, FileMode.Create, FileAccess.Write);
                 outUnZipStream = new GZipStream(outFile, CompressionMode.Compress, true);
                 outUnZipStream.Write(bytes, 0, bytes.Length);
             }
@@ -54,8 +54,8 @@ namespace UpdaterLibrarySharedProject
                 if (!System.IO.File.Exists(iFile))
                     throw new FileNotFoundException("文件为找到!");
 
-                using (FileStream fileStream = new FileStream(iFile, FileMode.Open, FileAccess.ReadWrite))
-                using (FileStream outFile = new FileStream(oFile, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+                using (FileStream fileStream = new FileStream(iFile, FileMode.Open, FileAccess.Read))
+                using (FileStream outFile = new FileStream(oFile, FileMode.Create, FileAccess.ReadWrite))
                 {
                     int size = 8192;
                     byte[] bytes = new byte[size];
@@ -77,7 +77,7 @@ namespace UpdaterLibrarySharedProject
         public static void CompressDir(string dir, string path)
         {
             string tempFile = Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path)+ ".tempzip"); 
-            using (FileStream fileStream = System.IO.File.Open(tempFile, FileMode.OpenOrCreate))
+            using (FileStream fileStream = System.IO.File.Open(tempFile, FileMode.Create))
             {
                 MyByteBuffer buffer = new MyByteBuffer(fileStream);
                 var files = Directory.GetFiles(dir, "*", SearchOption.AllDirectories);
@@ -91,7 +91,7 @@ namespace UpdaterLibrarySharedProject
                     }
                     buffer.WriteGB2312String(path1);
                     buffer.Write(new byte[] { 2, 2 });
-                    using (var fs = System.IO.File.Open(file, FileMode.Open))
+                    using (var fs = System.IO.File.Open(file, FileMode.Open, FileAccess.Read))
                     {
                         buffer.Write(Convert.ToUInt32(fs.Length));
                         buffer.Write(fs);
@@ -130,7 +130,7 @@ namespace UpdaterLibrarySharedProject
                     {
                         Directory.CreateDirectory(tempDir);
                     }
-                    using (FileStream fileStream1 = System.IO.File.Open(outfile, FileMode.OpenOrCreate))
+                    using (FileStream fileStream1 = System.IO.File.Open(outfile, FileMode.Create))
                     {
                         while (fileContextLength > 0)
                         {
