@@ -59,17 +59,7 @@ namespace CyneVik
                     .Select(s => s.Key).ToList();
                 foreach (var key in keys)
                 {
-                    //只移除此刻无人持有或等待的锁
-                    try
-                    {
-                        using (_lockObjects[key].LockResult.Lock(new System.Threading.CancellationToken(true)))
-                        {
-                            _lockObjects.TryRemove(key, out LockObject val);
-                        }
-                    }
-                    catch (OperationCanceledException)
-                    {
-                    }
+                    RemoveIfFree(key);
                 }
                 _lastRemoveDateTime = DateTime.Now.AddHours(1);
             }
@@ -100,20 +90,35 @@ namespace CyneVik
                     .Select(s => s.Key).ToList();
                 foreach (var key in keys)
                 {
-                    //只移除此刻无人持有或等待的锁
-                    try
-                    {
-                        using (_lockObjects[key].LockResult.Lock(new System.Threading.CancellationToken(true)))
-                        {
-                            _lockObjects.TryRemove(key, out LockObject val);
-                        }
-                    }
-                    catch (OperationCanceledException)
-                    {
-                    }
+                    RemoveIfFree(key);
                 }
                 _lastRemoveDateTime = DateTime.Now.AddHours(1);
             }
+        }
+
+        /// <summary>
+        /// 只在此刻无人持有或等待时移除锁
+        /// </summary>
+        private static void RemoveIfFree(string key)
+        {
+            try
+            {
+                using (_lockObjects[key].LockResult.Lock(new System.Threading.CancellationToken(true)))
+                {
+                    _lockObjects.TryRemove(key, out LockObject val);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+        }
+
+        /// <summary>
+        /// 拿到的锁是否已被清理移除，移除了则要重新获取
+        /// </summary>
+        private static bool IsRemoved(string key, LockObject lockObject)
+        {
+            return !_lockObjects.TryGetValue(key, out LockObject current) || current != lockObject;
         }
         #endregion
 
@@ -128,8 +133,7 @@ namespace CyneVik
                     lockObject.UpdateDateTime = DateTime.Now;
                     using (lockObject.LockResult.Lock())
                     {
-                        //拿到锁时它已被清理移除，则重新获取
-                        if (!_lockObjects.TryGetValue(key, out LockObject current) || current != lockObject)
+                        if (IsRemoved(key, lockObject))
                         {
                             continue;
                         }
@@ -161,8 +165,7 @@ namespace CyneVik
                     lockObject.UpdateDateTime = DateTime.Now;
                     using (lockObject.LockResult.Lock())
                     {
-                        //拿到锁时它已被清理移除，则重新获取
-                        if (!_lockObjects.TryGetValue(key, out LockObject current) || current != lockObject)
+                        if (IsRemoved(key, lockObject))
                         {
                             continue;
                         }
@@ -195,8 +198,7 @@ namespace CyneVik
                     lockObject.UpdateDateTime = DateTime.Now;
                     using (lockObject.LockResult.Lock())
                     {
-                        //拿到锁时它已被清理移除，则重新获取
-                        if (!_lockObjects.TryGetValue(key, out LockObject current) || current != lockObject)
+                        if (IsRemoved(key, lockObject))
                         {
                             continue;
                         }
@@ -230,8 +232,7 @@ namespace CyneVik
                     lockObject.UpdateDateTime = DateTime.Now;
                     using (await lockObject.LockResult.LockAsync())
                     {
-                        //拿到锁时它已被清理移除，则重新获取
-                        if (!_lockObjects.TryGetValue(key, out LockObject current) || current != lockObject)
+                        if (IsRemoved(key, lockObject))
                         {
                             continue;
                         }
@@ -264,8 +265,7 @@ namespace CyneVik
                     lockObject.UpdateDateTime = DateTime.Now;
                     using (await lockObject.LockResult.LockAsync())
                     {
-                        //拿到锁时它已被清理移除，则重新获取
-                        if (!_lockObjects.TryGetValue(key, out LockObject current) || current != lockObject)
+                        if (IsRemoved(key, lockObject))
                         {
                             continue;
                         }
