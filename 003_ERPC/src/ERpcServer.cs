@@ -188,10 +188,8 @@ namespace ERPC
                     byteBuffer.Write(new byte[] { 0x03 });
                 }
 
-                byteBuffer.Write((UInt16)Encoding.UTF8.GetByteCount(rpcResponse.RequestId));
-                byteBuffer.WriteUTF8String(rpcResponse.RequestId);
-                byteBuffer.Write((UInt16)Encoding.UTF8.GetByteCount(rpcResponse.ResourceId));
-                byteBuffer.WriteUTF8String(rpcResponse.ResourceId);
+                byteBuffer.WriteToken(Encoding.UTF8.GetBytes(rpcResponse.RequestId));
+                byteBuffer.WriteToken(Encoding.UTF8.GetBytes(rpcResponse.ResourceId));
                 byteBuffer.Write((UInt16)0);
                 byteBuffer.Write(rpcResponse.Version);
                 if (rpcResponse.Results != null && rpcResponse.Results.Count > 0)
@@ -201,11 +199,7 @@ namespace ERPC
                         byteBuffer.Write(rpcRequestData.CommandId);
                         byteBuffer.Write(rpcRequestData.Type);
                         if (rpcRequestData.Fag == null) rpcRequestData.Fag = "";
-                        byteBuffer.Write((UInt32)Encoding.UTF8.GetByteCount(rpcRequestData.Fag));
-                        if (rpcRequestData.Fag.Length > 0)
-                        {
-                            byteBuffer.WriteUTF8String(rpcRequestData.Fag);
-                        }
+                        byteBuffer.WriteAndLeng(Encoding.UTF8.GetBytes(rpcRequestData.Fag));
                         byteBuffer.Write((UInt32)rpcRequestData.Bytes.Length);
                         byteBuffer.Write(rpcRequestData.Bytes);
                     }
@@ -394,10 +388,8 @@ namespace ERPC
             {
                 var byteBuffer = new ERPCByteBuffer(MemoryStream);
                 byteBuffer.Write(new byte[] { 0x01 });
-                byteBuffer.Write((UInt16)Encoding.UTF8.GetByteCount(request.RequestId));
-                byteBuffer.WriteUTF8String(request.RequestId);
-                byteBuffer.Write((UInt16)Encoding.UTF8.GetByteCount(request.ResourceId));
-                byteBuffer.WriteUTF8String(request.ResourceId);
+                byteBuffer.WriteToken(Encoding.UTF8.GetBytes(request.RequestId));
+                byteBuffer.WriteToken(Encoding.UTF8.GetBytes(request.ResourceId));
                 if (request.IsReturnResult)
                 {
                     byteBuffer.Write((UInt16)0);
@@ -416,11 +408,7 @@ namespace ERPC
                         byteBuffer.Write(rpcRequestData.CommandId);
                         byteBuffer.Write(rpcRequestData.Type);
                         if (rpcRequestData.Fag==null) rpcRequestData.Fag = "";
-                        byteBuffer.Write((UInt32)Encoding.UTF8.GetByteCount(rpcRequestData.Fag));
-                        if (rpcRequestData.Fag.Length > 0)
-                        {
-                            byteBuffer.WriteUTF8String(rpcRequestData.Fag);
-                        }
+                        byteBuffer.WriteAndLeng(Encoding.UTF8.GetBytes(rpcRequestData.Fag));
                         byteBuffer.Write((UInt32)rpcRequestData.Bytes.Length);
                         byteBuffer.Write(rpcRequestData.Bytes);
                     }
