@@ -12,7 +12,7 @@ using System.Threading;
 
 namespace ERPC
 {
-        public class ERpcServer : IERpcServer, IDisposable
+    public class ERpcServer : IERpcServer, IDisposable
     {
         public  String Id { set; get; }
         /// <summary>
@@ -43,7 +43,7 @@ namespace ERPC
             _connection.OnMessage = OnMessage;
             _connection.OnOpen = OnServiceOpen;
             _connection.OnClose = OnServiceClose;
-            Id = config.Id;;
+            Id = config.Id;
             ContextDic = new Dictionary<string, object>();
         }
 
@@ -51,7 +51,9 @@ namespace ERPC
         private void OnLog(Exception ex)
         {
             _connection.OnLog?.Invoke(ex.ToString());
-        } private void OnLog(String err)
+        }
+
+        private void OnLog(String err)
         {
             _connection.OnLog?.Invoke(err);
         }
@@ -176,9 +178,9 @@ namespace ERPC
 
             rpcResponse.RequestId = rpcRequest.RequestId;
             rpcResponse.ResourceId = rpcRequest.ResourceId;
-            using (var MemoryStream = MemoryStreamManager.Instance.GetStream())
+            using (var memoryStream = MemoryStreamManager.Instance.GetStream())
             {
-                var byteBuffer = new ERPCByteBuffer(MemoryStream);
+                var byteBuffer = new ERPCByteBuffer(memoryStream);
                 if (rpcResponse.IsSuccess)
                 {
                     byteBuffer.Write(new byte[] { 0x02 });
@@ -205,7 +207,7 @@ namespace ERPC
                     }
                 }
 
-                _connection.Send(MemoryStream.ToArray());
+                _connection.Send(memoryStream.ToArray());
             }
         }
 
@@ -225,9 +227,9 @@ namespace ERPC
                 return;
             }
 
-            using (var MemoryStream = MemoryStreamManager.Instance.GetStream(Guid.NewGuid().ToString(), receiveBytes.Bytes, receiveBytes.Offset, receiveBytes.Count))
+            using (var memoryStream = MemoryStreamManager.Instance.GetStream(Guid.NewGuid().ToString(), receiveBytes.Bytes, receiveBytes.Offset, receiveBytes.Count))
             {
-                var byteBuffer = new ERPCByteBuffer(MemoryStream);
+                var byteBuffer = new ERPCByteBuffer(memoryStream);
                 var command = byteBuffer.ReadByte();
 
                 if (command == 0x01)
@@ -334,10 +336,9 @@ namespace ERPC
                 {
                     request.Timeout = _config.Timeout > 0 ? _config.Timeout : 20000;
                 }
-                CancellationTokenSource source;
                 try
                 {
-                    using (source = new CancellationTokenSource(TimeSpan.FromMilliseconds(request.Timeout)))
+                    using (var source = new CancellationTokenSource(TimeSpan.FromMilliseconds(request.Timeout)))
                     {
                         eventWaitHandle.Wait(source.Token);
                     }
@@ -384,9 +385,9 @@ namespace ERPC
         /// <param name="request"></param>
         private void SendPackRequest(RpcRequest request)
         {
-            using (var MemoryStream = MemoryStreamManager.Instance.GetStream())
+            using (var memoryStream = MemoryStreamManager.Instance.GetStream())
             {
-                var byteBuffer = new ERPCByteBuffer(MemoryStream);
+                var byteBuffer = new ERPCByteBuffer(memoryStream);
                 byteBuffer.Write(new byte[] { 0x01 });
                 byteBuffer.WriteToken(Encoding.UTF8.GetBytes(request.RequestId));
                 byteBuffer.WriteToken(Encoding.UTF8.GetBytes(request.ResourceId));
@@ -414,7 +415,7 @@ namespace ERPC
                     }
 
                 }
-                _connection.Send(MemoryStream.ToArray());
+                _connection.Send(memoryStream.ToArray());
             }
         }
 

@@ -33,24 +33,23 @@ namespace ERPC
            rpcRequest.ResourceId =resourceId;
            rpcRequest.Version = 10;
            rpcRequest.AddDataByText(0x01, JsonHelper.Serialize(datas), null);
-                   var response = rpcServer.Request(rpcRequest);
-                   if (response == null)
-                   {
-                       throw new Exception("未返回任何数据");
-                   }
+           var response = rpcServer.Request(rpcRequest);
+           if (response == null)
+           {
+               throw new Exception("未返回任何数据");
+           }
 
-                   if (response.IsSuccess == false)
-                   {
-                       throw new Exception("接口返回错误数据" + response.Message);
-                   }
+           if (response.IsSuccess == false)
+           {
+               throw new Exception("接口返回错误数据" + response.Message);
+           }
 
-                   if (response.Results == null || response.Results.Count <= 0)
-                   {
-                       throw new Exception("接口返回错误数据" + response.Message + " 未返回任何数据");
-                   }
+           if (response.Results == null || response.Results.Count <= 0)
+           {
+               throw new Exception("接口返回错误数据" + response.Message + " 未返回任何数据");
+           }
 
-                   var obj = response.Results[0].GetText();
-                   return JsonHelper.Deserialize<T>(obj);
+           return JsonHelper.Deserialize<T>(response.Results[0].GetText());
        }
 
 
@@ -66,19 +65,19 @@ namespace ERPC
         public static T UseApi<T>(this IERpcServer rpcServer, String prefixId = null) where T: class
         {
             if (string.IsNullOrWhiteSpace(prefixId)) prefixId = typeof(T).Name;
-            var guid = "serviceApi_" + prefixId;
-            if (rpcServer.ContextDic.ContainsKey(guid))
+            var contextKey = "serviceApi_" + prefixId;
+            if (rpcServer.ContextDic.ContainsKey(contextKey))
             {
-                return rpcServer.ContextDic[guid] as T;
+                return rpcServer.ContextDic[contextKey] as T;
             }
 
-            var c1 = DispatchProxy.Create<T, BasisRPCRealProxyV2<T>>();
-            if (c1 is BasisRPCRealProxyV2<T> proxyV21)
+            var proxy = DispatchProxy.Create<T, BasisRPCRealProxyV2<T>>();
+            if (proxy is BasisRPCRealProxyV2<T> realProxy)
             {
-                proxyV21.__Initialize(prefixId, () => { return rpcServer; });
+                realProxy.__Initialize(prefixId, () => rpcServer);
             }
-            rpcServer.ContextDic[guid] = c1;
-            return c1;
+            rpcServer.ContextDic[contextKey] = proxy;
+            return proxy;
         }
     }
 }
