@@ -96,10 +96,9 @@ namespace ERPC.Extras.WCF
             return ERpcServer;
         }
 
-        private WCFServer.IClientRpc GetClientRpc()
+        private IClientRpc GetClientRpc()
         {
-            var robotClientRpc = new WCFClientRpc();
-            return robotClientRpc;
+            return new WCFClientRpc();
         }
     }
 }

@@ -8,9 +8,9 @@ namespace ERPC.Extras.WCF.WCFServer
 {
     class GlobalExceptionBehaviourAttribute: Attribute,IServiceBehavior
     {
-        readonly System.Type _errorHandlerType;
+        readonly Type _errorHandlerType;
 
-        public GlobalExceptionBehaviourAttribute(System.Type errorHandlerType)
+        public GlobalExceptionBehaviourAttribute(Type errorHandlerType)
         {
             _errorHandlerType = errorHandlerType;
         }

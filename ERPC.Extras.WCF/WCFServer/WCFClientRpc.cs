@@ -73,10 +73,10 @@ namespace ERPC.Extras.WCF.WCFServer
                     Extra = connectClientConfig.Extra
                 });
                 clientRpcConnection.RobotService = channel;
-                clientRpcConnection.OnLog = new Action<string>(err =>   
+                clientRpcConnection.OnLog = err =>
                 {
-                });
-                clientRobotService.SendMessageCallback = new Action<byte[]>(bytes =>
+                };
+                clientRobotService.SendMessageCallback = bytes =>
                 {
                     if (clientRpcConnection == null)
                     {
@@ -88,10 +88,10 @@ namespace ERPC.Extras.WCF.WCFServer
                         Count = bytes.Length,
                         Offset = 0,
                     });
-                });
+                };
 
                 clientRpcConnection.OnOpen?.Invoke();
-                System.Threading.Thread.Sleep(2000);
+                Thread.Sleep(2000);
                 var context = instanceContext;
                 new Thread(() =>
                 {
@@ -123,11 +123,11 @@ namespace ERPC.Extras.WCF.WCFServer
             }
             catch (EndpointNotFoundException)
             {
-                System.Threading.Thread.Sleep(1000);
+                Thread.Sleep(1000);
             }
             catch (Exception ex)
             {
-                System.Threading.Thread.Sleep(1000);
+                Thread.Sleep(1000);
             }
             return false;
         }

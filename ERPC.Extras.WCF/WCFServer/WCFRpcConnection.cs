@@ -12,8 +12,8 @@ namespace ERPC.Extras.WCF.WCFServer
             this.sendAction = sendAction;
             RobotClientService = robotClientService;
             RobotService = robotService;
-            OnLog = new Action<string>(err => {
-            });
+            OnLog = err => {
+            };
             
         }
         public string ConnectionId { get; set; }

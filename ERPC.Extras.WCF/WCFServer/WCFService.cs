@@ -36,9 +36,8 @@ namespace ERPC.Extras.WCF.WCFServer
                 {
                     rpcServer?.OnClose?.Invoke();
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                   var c= ex.GetType();
                 }
             });
             rpcServer = new ERpcServer(WCFRpcConnection, new RpcConfig
