@@ -136,15 +136,15 @@ namespace UpdaterLibrary
                 }
             }
             //如果当前用户不是管理员，那么会请求管理员权限
-            Process process1 = new Process();
-            process1.StartInfo = new ProcessStartInfo
+            Process updaterProcess = new Process();
+            updaterProcess.StartInfo = new ProcessStartInfo
             {
                 FileName = updaterFileName,
                 Arguments = "auto",
                 UseShellExecute = true,
                 Verb = "RunAs"
             };
-            process1.Start();
+            updaterProcess.Start();
             Environment.Exit(0);
         }
 
@@ -157,16 +157,16 @@ namespace UpdaterLibrary
             {
                 this.updateHelper.IsPreview = this.IsPreview;
                 var customWebClient = new CustomWebClient();
-                var dataString = customWebClient.DownloadString(this.RootUrl + "update/versions.txt");
+                var updaterMd5 = customWebClient.DownloadString(this.RootUrl + "update/versions.txt");
                 if (File.Exists(Path.Combine(RobotDir, filename)))
                 {
-                    if (Util.GetMD5HashFromFile(Path.Combine(RobotDir, filename)) == dataString)
+                    if (Util.GetMD5HashFromFile(Path.Combine(RobotDir, filename)) == updaterMd5)
                     {
                         return true;
                     }
                 }
-                var customWebClient2 = new CustomWebClient();
-                customWebClient2.DownloadFile(this.RootUrl + "update/Updater.exe", Path.Combine(RobotDir, filename));
+                var downloadClient = new CustomWebClient();
+                downloadClient.DownloadFile(this.RootUrl + "update/Updater.exe", Path.Combine(RobotDir, filename));
             }
             catch
             {

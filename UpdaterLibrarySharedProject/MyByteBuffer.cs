@@ -94,7 +94,7 @@ namespace UpdaterLibrarySharedProject
         public MyByteBuffer Write(DateTime time)
         {
             uint timeStamp = (uint)(time - DateTime.Parse("1970-1-1").ToLocalTime()).TotalSeconds;
-            this.Write((uint)timeStamp);
+            this.Write(timeStamp);
             return this;
         }
         public MyByteBuffer WriteToken(byte[] token)
@@ -227,7 +227,7 @@ namespace UpdaterLibrarySharedProject
         }
         public DateTime ReadDateTime()
         {
-            uint timeStamp = (UInt32)ReadUInt32();
+            uint timeStamp = ReadUInt32();
             DateTime start = DateTime.Parse("1970-1-1");
             start = start.ToLocalTime();
             return start.AddSeconds(timeStamp);

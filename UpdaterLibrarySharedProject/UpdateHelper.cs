@@ -62,7 +62,7 @@ namespace UpdaterLibrarySharedProject
 
         public List<HistoryVersionInfo> GetHistoryInfos()
         {
-            List<HistoryVersionInfo> viss = new List<HistoryVersionInfo>();
+            List<HistoryVersionInfo> historyInfos = new List<HistoryVersionInfo>();
             try
             {
                 CustomWebClient client = new CustomWebClient(); 
@@ -70,11 +70,11 @@ namespace UpdaterLibrarySharedProject
                 var doc = XDocument.Parse(xml);
                 foreach (var x in doc.Root.Elements("version"))
                 {
-                    viss.Add(new HistoryVersionInfo() { Context = x.Element("context").Value, Time = x.Element("time").Value, Version = x.Element("ver").Value });
+                    historyInfos.Add(new HistoryVersionInfo() { Context = x.Element("context").Value, Time = x.Element("time").Value, Version = x.Element("ver").Value });
                 }
             }
             catch { }
-            return viss;
+            return historyInfos;
         }
         public VersionInfo GetLatestVersionInfo()
         {
@@ -99,10 +99,9 @@ namespace UpdaterLibrarySharedProject
             {
                 return false;
             }
-            var s = XDocument.Parse(updateXML);
-            var q = s.Root.Elements("file");
-            List<string> temp = new List<string>();
-            foreach (var x in q)
+            var files = XDocument.Parse(updateXML).Root.Elements("file");
+            List<string> changedFiles = new List<string>();
+            foreach (var x in files)
             {
                 string path = x.Attribute("path")?.Value;
                 string md5 = x.Attribute("md5")?.Value;
@@ -113,10 +112,10 @@ namespace UpdaterLibrarySharedProject
                 if (!File.Exists(Path.Combine(RobotDir, path)) ||
                     Util.GetMD5HashFromFile(Path.Combine(RobotDir, path)) != md5)
                 {
-                    temp.Add(path);
+                    changedFiles.Add(path);
                 }
             }
-            if (temp.Count > 0)
+            if (changedFiles.Count > 0)
             {
                 return true;
             }
@@ -202,10 +201,10 @@ namespace UpdaterLibrarySharedProject
                             string fileCheckPath = Path.Combine(updateDir, md5 + ".data");
                             if (File.Exists(fileCheckPath))
                             {
-                                string tempDir1 = Path.GetDirectoryName(Path.Combine(RobotDir, path));
-                                if (!Directory.Exists(tempDir1))
+                                string targetDir = Path.GetDirectoryName(Path.Combine(RobotDir, path));
+                                if (!Directory.Exists(targetDir))
                                 {
-                                    Directory.CreateDirectory(tempDir1);
+                                    Directory.CreateDirectory(targetDir);
                                 }
                                 File.Copy(fileCheckPath, Path.Combine(RobotDir, path), true);
                                 continue;
@@ -222,7 +221,7 @@ namespace UpdaterLibrarySharedProject
                 }
                 setStateAction?.Invoke("下载缺省文件.");
 
-                int currentIndex1 = 0;
+                int downloadIndex = 0;
                 {
                     //处理lrc exe文件下载后更新 
                     List<DownloadFileInfo> list = new List<DownloadFileInfo>();
@@ -261,19 +260,19 @@ namespace UpdaterLibrarySharedProject
                                 if (queueDownloadFiles.TryDequeue(out DownloadFileInfo info))
                                 {
                                     //下载文件
-                                    Interlocked.Increment(ref currentIndex1);
-                                    setStateAction?.Invoke($"下载中[{downloadFiles.Count}/{currentIndex1}]");
+                                    Interlocked.Increment(ref downloadIndex);
+                                    setStateAction?.Invoke($"下载中[{downloadFiles.Count}/{downloadIndex}]");
                                     for (int j = 0; j < 5; j++)
                                     {
                                         eventWait.Reset();
                                         string url = RootUrl + "resource/" + info.Md5;
                                         string outFile = Path.Combine(RobotDir, info.Path.TrimStart('\\'));
-                                        string indown = Path.Combine(tempDir, info.Path.TrimStart('\\'));
-                                        if (!Directory.Exists(Path.GetDirectoryName(indown)))
+                                        string downloadPath = Path.Combine(tempDir, info.Path.TrimStart('\\'));
+                                        if (!Directory.Exists(Path.GetDirectoryName(downloadPath)))
                                         {
-                                            Directory.CreateDirectory(Path.GetDirectoryName(indown));
+                                            Directory.CreateDirectory(Path.GetDirectoryName(downloadPath));
                                         }
-                                        webClient.DownloadFileAsync(new Uri(url), indown, currentIndex1);
+                                        webClient.DownloadFileAsync(new Uri(url), downloadPath, downloadIndex);
                                         eventWait.WaitOne();
                                         if (downException == null)
                                         {
@@ -285,7 +284,7 @@ namespace UpdaterLibrarySharedProject
                                             {
                                                 File.Delete(outFile);
                                             }
-                                            ZipUtil.DecompressFile(indown, outFile);
+                                            ZipUtil.DecompressFile(downloadPath, outFile);
                                             downException = null;
                                             break;
                                         }

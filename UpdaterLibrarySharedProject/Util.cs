@@ -12,7 +12,7 @@ namespace UpdaterLibrarySharedProject
         {
             try
             {
-                using (FileStream file = new FileStream(fileName, System.IO.FileMode.Open, FileAccess.Read))
+                using (FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read))
                 {
                     MD5 md5 = new MD5CryptoServiceProvider();
                     byte[] retVal = md5.ComputeHash(file);

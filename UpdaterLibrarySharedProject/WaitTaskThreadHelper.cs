@@ -12,13 +12,13 @@ namespace UpdaterLibrarySharedProject
 
         public void StartThread(string name, Action<Object> action,Object stateObject)
         {
-            ManualResetEvent eventX = new ManualResetEvent(false);
-            this.manualEvents.Add(eventX);
+            ManualResetEvent manualEvent = new ManualResetEvent(false);
+            this.manualEvents.Add(manualEvent);
             Thread thread = new Thread(new ParameterizedThreadStart((Object o) => {
-                WaitTaskThreadObject myObject = o as WaitTaskThreadObject;
+                WaitTaskThreadObject taskObject = o as WaitTaskThreadObject;
                 try
                 {
-                    myObject?.Action?.Invoke(myObject.StateObject);
+                    taskObject?.Action?.Invoke(taskObject.StateObject);
                 }
                 catch (Exception ex)
                 {
@@ -26,7 +26,7 @@ namespace UpdaterLibrarySharedProject
                 }
                 finally
                 {
-                    myObject?.ManualResetEvent.Set();
+                    taskObject?.ManualResetEvent.Set();
                 }
             }));
             thread.Name = name;
@@ -35,7 +35,7 @@ namespace UpdaterLibrarySharedProject
                 Name = name,
                 StateObject = stateObject,
                 Action = action,
-                ManualResetEvent = eventX
+                ManualResetEvent = manualEvent
             });
         }
         public void StartThread<T>(string name, Action<T> action, T stateObject= default(T))
@@ -51,8 +51,7 @@ namespace UpdaterLibrarySharedProject
         {
             if (manualEvents != null && manualEvents.Count > 0)
             {
-                var qArr = manualEvents.ToArray();
-                foreach (var manualEvent in qArr)
+                foreach (var manualEvent in manualEvents)
                 {
                     manualEvent.WaitOne();
                     manualEvent.Dispose();

@@ -15,23 +15,23 @@ namespace UpdaterLibrarySharedProject
         }
         public static void CompressFile(string iFile, string oFile)
         {
-            if (!System.IO.File.Exists(iFile))
+            if (!File.Exists(iFile))
                 throw new FileNotFoundException("文件未找到!");
             byte[] bytes = null;
             FileStream inFile = null;
             FileStream outFile = null;
-            GZipStream outUnZipStream = null;
+            GZipStream outZipStream = null;
             try
             {
-                inFile = new FileStream(iFile, System.IO.FileMode.Open,System.IO.FileAccess.Read, System.IO.FileShare.Read);
+                inFile = new FileStream(iFile, FileMode.Open, FileAccess.Read, FileShare.Read);
                 bytes = new byte[inFile.Length];
                 if (inFile.Read(bytes, 0, bytes.Length) != bytes.Length)
                 {
                     throw new ApplicationException("压缩文件异常!");
                 }
                 outFile = new FileStream(oFile, FileMode.Create, FileAccess.Write);
-                outUnZipStream = new GZipStream(outFile, CompressionMode.Compress, true);
-                outUnZipStream.Write(bytes, 0, bytes.Length);
+                outZipStream = new GZipStream(outFile, CompressionMode.Compress, true);
+                outZipStream.Write(bytes, 0, bytes.Length);
             }
             catch (ApplicationException)
             {
@@ -40,8 +40,8 @@ namespace UpdaterLibrarySharedProject
             {
                 if (inFile != null)
                     inFile.Close();
-                if (outUnZipStream != null)
-                    outUnZipStream.Close();
+                if (outZipStream != null)
+                    outZipStream.Close();
                 if (outFile != null)
                     outFile.Close();
             }
@@ -51,7 +51,7 @@ namespace UpdaterLibrarySharedProject
         {
             try
             {
-                if (!System.IO.File.Exists(iFile))
+                if (!File.Exists(iFile))
                     throw new FileNotFoundException("文件为找到!");
 
                 using (FileStream fileStream = new FileStream(iFile, FileMode.Open, FileAccess.Read))
@@ -77,21 +77,21 @@ namespace UpdaterLibrarySharedProject
         public static void CompressDir(string dir, string path)
         {
             string tempFile = Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path)+ ".tempzip"); 
-            using (FileStream fileStream = System.IO.File.Open(tempFile, FileMode.Create))
+            using (FileStream fileStream = File.Open(tempFile, FileMode.Create))
             {
                 MyByteBuffer buffer = new MyByteBuffer(fileStream);
                 var files = Directory.GetFiles(dir, "*", SearchOption.AllDirectories);
                 foreach (var file in files)
                 {
                     buffer.Write(new byte[] { 1, 1 });
-                    string path1 = file.Replace(dir, "");
-                    if (path1.StartsWith("\\") || path1.StartsWith("/"))
+                    string relativePath = file.Replace(dir, "");
+                    if (relativePath.StartsWith("\\") || relativePath.StartsWith("/"))
                     {
-                        path1 = path1.Remove(0, 1);
+                        relativePath = relativePath.Remove(0, 1);
                     }
-                    buffer.WriteGB2312String(path1);
+                    buffer.WriteGB2312String(relativePath);
                     buffer.Write(new byte[] { 2, 2 });
-                    using (var fs = System.IO.File.Open(file, FileMode.Open, FileAccess.Read))
+                    using (var fs = File.Open(file, FileMode.Open, FileAccess.Read))
                     {
                         buffer.Write(Convert.ToUInt32(fs.Length));
                         buffer.Write(fs);
@@ -110,40 +110,40 @@ namespace UpdaterLibrarySharedProject
             string tempPath = Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path) + ".tempdzip");
             DecompressFile(path, tempPath);
             uint maxWriteByteLength = 1024 * 1024;
-            using (FileStream fileStream = System.IO.File.Open(tempPath, FileMode.Open, FileAccess.ReadWrite))
+            using (FileStream fileStream = File.Open(tempPath, FileMode.Open, FileAccess.ReadWrite))
             {
                 MyByteBuffer buffer = new MyByteBuffer(fileStream);
                 while (buffer.HasRemaining)
                 {
                     buffer.ReadBytes(2);
                     uint pathLength = buffer.ReadUInt32();
-                    string path1 = buffer.ReadGB2312String(pathLength);
+                    string relativePath = buffer.ReadGB2312String(pathLength);
                     buffer.ReadBytes(2);
                     uint fileContextLength = buffer.ReadUInt32();
-                    string outfile = Path.Combine(dir, path1);
+                    string outfile = Path.Combine(dir, relativePath);
                     if (!IsInsideDir(dir, outfile))
                     {
-                        throw new InvalidDataException("压缩包路径异常: " + path1);
+                        throw new InvalidDataException("压缩包路径异常: " + relativePath);
                     }
-                    var tempDir=Path.GetDirectoryName(outfile);
-                    if (!Directory.Exists(tempDir))
+                    var outDir = Path.GetDirectoryName(outfile);
+                    if (!Directory.Exists(outDir))
                     {
-                        Directory.CreateDirectory(tempDir);
+                        Directory.CreateDirectory(outDir);
                     }
-                    using (FileStream fileStream1 = System.IO.File.Open(outfile, FileMode.Create))
+                    using (FileStream outStream = File.Open(outfile, FileMode.Create))
                     {
                         while (fileContextLength > 0)
                         {
                             if (fileContextLength> maxWriteByteLength)
                             {
                                 var bytes= buffer.ReadBytes(maxWriteByteLength);
-                                fileStream1.Write(bytes, 0, bytes.Length);
+                                outStream.Write(bytes, 0, bytes.Length);
                                 fileContextLength = fileContextLength - maxWriteByteLength;
                             }
                             else
                             {
                                 var bytes = buffer.ReadBytes(fileContextLength);
-                                fileStream1.Write(bytes, 0, bytes.Length);
+                                outStream.Write(bytes, 0, bytes.Length);
                                 fileContextLength = 0;
                             }
                         }
