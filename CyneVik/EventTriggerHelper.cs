@@ -108,8 +108,7 @@ public class EventTriggerHelper
                 return;
             }
 
-            var field_event = _eventFieldDic[eventName].GetValue(target);
-            var del = field_event as Delegate;
+            var del = _eventFieldDic[eventName].GetValue(target) as Delegate;
             if (del == null)
             {
                 return;
@@ -148,8 +147,7 @@ public class EventTriggerHelper
                 return;
             }
 
-            var field_event = _eventFieldDic[eventName].GetValue(target);
-            var del = field_event as Delegate;
+            var del = _eventFieldDic[eventName].GetValue(target) as Delegate;
             if (del == null)
             {
                 return;

@@ -12,8 +12,7 @@ public class FileHelper
         {
             var bytes = File.ReadAllBytes(filePath);
             var hash = md5.ComputeHash(bytes);
-            var result = BitConverter.ToString(hash).Replace("-", string.Empty);
-            return result;
+            return BitConverter.ToString(hash).Replace("-", string.Empty);
         }
     }
 

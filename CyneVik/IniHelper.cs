@@ -5,26 +5,26 @@ namespace CyneVik;
 
 public class IniHelper
 {
-    private static IniInstance iNIParser;
+    private static IniInstance iniInstance;
 
     public static void SetConfig(string filename)
     {
-        iNIParser = new IniInstance(filename);
+        iniInstance = new IniInstance(filename);
     }
 
     public static string Get(string key)
     {
-        return iNIParser.Get("Config", key, "");
+        return iniInstance.Get("Config", key, "");
     }
 
     public static string Get(string key, string def)
     {
-        return iNIParser.Get("Config", key, def);
+        return iniInstance.Get("Config", key, def);
     }
 
     public static void Set(string key, string value)
     {
-        iNIParser.Set("Config", key, value);
+        iniInstance.Set("Config", key, value);
     }
 
     public static T? Get<T>(string key, T? def = default(T?))

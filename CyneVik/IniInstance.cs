@@ -59,16 +59,16 @@ public class IniInstance
                                 return def;
                             }
 
-                            var p1 = jItem.IndexOf('=');
-                            if (p1 < 0)
+                            var equalIndex = jItem.IndexOf('=');
+                            if (equalIndex < 0)
                             {
                                 continue;
                             }
 
-                            var itemKey = jItem.Substring(0, p1);
+                            var itemKey = jItem.Substring(0, equalIndex);
                             if (itemKey == key)
                             {
-                                return jItem.Substring(p1 + 1);
+                                return jItem.Substring(equalIndex + 1);
                             }
                         }
                     }
@@ -90,7 +90,7 @@ public class IniInstance
             var lines = new List<string>();
             using (var sr = File.Exists(_path) ? new StreamReader(_path, ReadEncoding) : StreamReader.Null)
             {
-                var line = "";
+                string line;
                 while ((line = sr.ReadLine()) != null)
                 {
                     lines.Add(line);
@@ -106,10 +106,10 @@ public class IniInstance
 
     private bool SetList(List<string> lines, string section, string key, string value)
     {
-        bool set_Success = false;
+        bool isSet = false;
         for (int i = 0; i < lines.Count; i++)
         {
-            if (set_Success)
+            if (isSet)
             {
                 break;
             }
@@ -134,35 +134,35 @@ public class IniInstance
                             break;
                         }
 
-                        var p1 = itemLine.IndexOf('=');
-                        if (p1 > -1)
+                        var equalIndex = itemLine.IndexOf('=');
+                        if (equalIndex > -1)
                         {
-                            var currenKey = itemLine.Substring(0, p1);
-                            if (currenKey == key)
+                            var currentKey = itemLine.Substring(0, equalIndex);
+                            if (currentKey == key)
                             {
                                 lines[j] = key + "=" + value;
-                                set_Success = true;
+                                isSet = true;
                                 break;
                             }
                         }
                     }
 
-                    if (!set_Success)
+                    if (!isSet)
                     {
                         lines.Insert(i + 1, key + "=" + value);
-                        set_Success = true;
+                        isSet = true;
                     }
                 }
             }
         }
 
-        if (!set_Success)
+        if (!isSet)
         {
             lines.Add("[" + section + "]");
             lines.Add(key + "=" + value);
         }
 
-        return set_Success;
+        return isSet;
     }
 
     public bool SetAnnotation(string section, string key, bool isAnnotation)
@@ -174,11 +174,11 @@ public class IniInstance
         }
 
         var annotation = (isAnnotation ? "#" : "") + key;
-        bool set_Success = false;
+        bool isSet = false;
         var lines = File.ReadAllLines(_path, ReadEncoding).ToList();
         for (int i = 0; i < lines.Count; i++)
         {
-            if (set_Success)
+            if (isSet)
             {
                 break;
             }
@@ -203,21 +203,21 @@ public class IniInstance
                            )
                         {
                             lines[j] = annotation;
-                            set_Success = true;
+                            isSet = true;
                             break;
                         }
                     }
 
-                    if (!set_Success)
+                    if (!isSet)
                     {
                         lines.Insert(i + 1, annotation);
-                        set_Success = true;
+                        isSet = true;
                     }
                 }
             }
         }
 
-        if (set_Success)
+        if (isSet)
         {
             File.WriteAllLines(_path, lines, SaveEncoding);
         }
@@ -226,9 +226,9 @@ public class IniInstance
             lines.Add("[" + section + "]");
             lines.Add(annotation);
             File.WriteAllLines(_path, lines, SaveEncoding);
-            set_Success = true;
+            isSet = true;
         }
 
-        return set_Success;
+        return isSet;
     }
 }

@@ -92,22 +92,19 @@ public class IpUtil
     /// <returns></returns>
     public static bool IsInnerIp(string ip)
     {
-        bool isInnerIp = false;
-
         ulong num = Ip2Ulong(ip);
 
-        var num1 = Ip2Ulong("10.0.0.0");
-        var num2 = Ip2Ulong("10.255.255.255");
+        var classABegin = Ip2Ulong("10.0.0.0");
+        var classAEnd = Ip2Ulong("10.255.255.255");
 
-        var num3 = Ip2Ulong("172.16.0.0");
-        var num4 = Ip2Ulong("172.31.255.255");
+        var classBBegin = Ip2Ulong("172.16.0.0");
+        var classBEnd = Ip2Ulong("172.31.255.255");
 
-        var num5 = Ip2Ulong("192.168.0.0");
-        var num6 = Ip2Ulong("192.168.255.255");
+        var classCBegin = Ip2Ulong("192.168.0.0");
+        var classCEnd = Ip2Ulong("192.168.255.255");
 
-        isInnerIp = IsInner(num, num1, num2) || IsInner(num, num3, num4) ||
-                    IsInner(num, num5, num6) || ip.Equals("127.0.0.1");
-        return isInnerIp;
+        return IsInner(num, classABegin, classAEnd) || IsInner(num, classBBegin, classBEnd) ||
+               IsInner(num, classCBegin, classCEnd) || ip.Equals("127.0.0.1");
     }
 
     /// <summary>
@@ -144,9 +141,9 @@ public class IpUtil
     {
         //point->ulong
         //将127.0.0.1形式的IP地址转换为System.UInt32
-        var strarr = IPAddress.Parse(ip).GetAddressBytes();
+        var bytes = IPAddress.Parse(ip).GetAddressBytes();
         ulong result = 0;
-        foreach (var t in strarr)
+        foreach (var t in bytes)
         {
             result <<= 8;
             result |= t;

@@ -93,18 +93,18 @@ namespace CyneVik
                         {
                             if (dictionary[_prop.Name] != null)
                             {
-                                var dataTimeValue = dictionary[_prop.Name].ToString();
-                                if (Regex.Match(dataTimeValue, @"^\d+$").Success)
+                                var dateTimeValue = dictionary[_prop.Name].ToString();
+                                if (Regex.Match(dateTimeValue, @"^\d+$").Success)
                                 {
                                     var startTime = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1));
-                                    var ticksInterval = long.Parse(dataTimeValue) * (dataTimeValue.Length == 13 ? 10000: 10000000);
+                                    var ticksInterval = long.Parse(dateTimeValue) * (dateTimeValue.Length == 13 ? 10000: 10000000);
                                     var tick = new TimeSpan(ticksInterval);
                                     var dt = startTime.Add(tick);
                                     _prop.SetValue(_obj, dt, null);
                                 }
                                 else
                                 {
-                                    _prop.SetValue(_obj, DateTime.Parse(dataTimeValue), null);
+                                    _prop.SetValue(_obj, DateTime.Parse(dateTimeValue), null);
                                 }
                             }
                             else
@@ -121,8 +121,8 @@ namespace CyneVik
                             }
                             else
                             {
-                                var coverValue = Enum.Parse(_prop.PropertyType, enumValue);
-                                _prop.SetValue(_obj, coverValue, null);
+                                var convertedValue = Enum.Parse(_prop.PropertyType, enumValue);
+                                _prop.SetValue(_obj, convertedValue, null);
                             }
                         }
                         else if (_prop.PropertyType.IsAssignableFrom(typeof(string)))
@@ -241,18 +241,18 @@ namespace CyneVik
                         {
                             if (dictionary[_prop.Name] != null)
                             {
-                                var dataTimeValue = dictionary[_prop.Name].ToString();
-                                if (Regex.Match(dataTimeValue, @"^\d+$").Success)
+                                var dateTimeValue = dictionary[_prop.Name].ToString();
+                                if (Regex.Match(dateTimeValue, @"^\d+$").Success)
                                 {
                                     var startTime = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1));
-                                    var ticksInterval = long.Parse(dataTimeValue) * (dataTimeValue.Length == 13 ? 10000 : 10000000);
+                                    var ticksInterval = long.Parse(dateTimeValue) * (dateTimeValue.Length == 13 ? 10000 : 10000000);
                                     var tick = new TimeSpan(ticksInterval);
                                     var dt = startTime.Add(tick);
                                     _prop.SetValue(_obj, dt, null);
                                 }
                                 else
                                 {
-                                    _prop.SetValue(_obj, DateTime.Parse(dataTimeValue), null);
+                                    _prop.SetValue(_obj, DateTime.Parse(dateTimeValue), null);
                                 }
                             }
                             else
@@ -269,8 +269,8 @@ namespace CyneVik
                             }
                             else
                             {
-                                var coverValue = Enum.Parse(_prop.PropertyType, enumValue);
-                                _prop.SetValue(_obj, coverValue, null);
+                                var convertedValue = Enum.Parse(_prop.PropertyType, enumValue);
+                                _prop.SetValue(_obj, convertedValue, null);
                             }
                         }
                         else if (dictionary[_prop.Name].Type != JTokenType.Object && dictionary[_prop.Name].Type != JTokenType.Null)

@@ -15,21 +15,18 @@ namespace CyneVik
         public static List<T> GetRandomList<T>(List<T> inputList)
         {
             #region 列表随机排序
-            T[] t = new T[inputList.Count];
-            inputList.CopyTo(t);//使数组中的元素和List中的元素一样
-            List<T> t2 = new List<T>();
-            t2.AddRange(t);
-            List<T> t3 = new List<T>();
+            List<T> remaining = new List<T>(inputList);
+            List<T> randomList = new List<T>();
             Random rd = new Random(Guid.NewGuid().GetHashCode());
 
-            while (t2.Count > 0)
+            while (remaining.Count > 0)
             {
-                int index = rd.Next(t2.Count);//索引是有规律的,取到随机数之后并未改变其他索引范围 ~不会有相同数
-                T selectFile = t2[index];
-                t2.RemoveAt(index);
-                t3.Add(selectFile);
+                int index = rd.Next(remaining.Count);//索引是有规律的,取到随机数之后并未改变其他索引范围 ~不会有相同数
+                T selectItem = remaining[index];
+                remaining.RemoveAt(index);
+                randomList.Add(selectItem);
             }
-            return t3;
+            return randomList;
             #endregion
         }
 
@@ -46,8 +43,7 @@ namespace CyneVik
             int totalPage = (int)Math.Ceiling(Convert.ToDecimal(list.Count) / pageSize);
             if (totalPage >= (pageIndex))
             {
-                var newList = list.Skip((pageIndex - 1) * pageSize).Take(pageSize).ToList();
-                return newList;
+                return list.Skip((pageIndex - 1) * pageSize).Take(pageSize).ToList();
             }
             else
             {

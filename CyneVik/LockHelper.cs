@@ -103,9 +103,9 @@ namespace CyneVik
         {
             try
             {
-                using (_lockObjects[key].LockResult.Lock(new System.Threading.CancellationToken(true)))
+                using (_lockObjects[key].AsyncLock.Lock(new System.Threading.CancellationToken(true)))
                 {
-                    _lockObjects.TryRemove(key, out LockObject val);
+                    _lockObjects.TryRemove(key, out _);
                 }
             }
             catch (OperationCanceledException)
@@ -131,7 +131,7 @@ namespace CyneVik
                 if (_lockObjects.TryGetValue(key, out LockObject lockObject))
                 {
                     lockObject.UpdateDateTime = DateTime.Now;
-                    using (lockObject.LockResult.Lock())
+                    using (lockObject.AsyncLock.Lock())
                     {
                         if (IsRemoved(key, lockObject))
                         {
@@ -150,7 +150,7 @@ namespace CyneVik
                 }
                 else
                 {
-                    _lockObjects.TryAdd(key, new LockObject { Key = key, LockResult = new Nito.AsyncEx.AsyncLock(), UpdateDateTime = DateTime.Now });
+                    _lockObjects.TryAdd(key, new LockObject { Key = key, AsyncLock = new Nito.AsyncEx.AsyncLock(), UpdateDateTime = DateTime.Now });
                 }
             }
         }
@@ -163,7 +163,7 @@ namespace CyneVik
                 if (_lockObjects.TryGetValue(key, out LockObject lockObject))
                 {
                     lockObject.UpdateDateTime = DateTime.Now;
-                    using (lockObject.LockResult.Lock())
+                    using (lockObject.AsyncLock.Lock())
                     {
                         if (IsRemoved(key, lockObject))
                         {
@@ -183,7 +183,7 @@ namespace CyneVik
                 }
                 else
                 {
-                    _lockObjects.TryAdd(key, new LockObject { Key = key, LockResult = new Nito.AsyncEx.AsyncLock(), UpdateDateTime = DateTime.Now });
+                    _lockObjects.TryAdd(key, new LockObject { Key = key, AsyncLock = new Nito.AsyncEx.AsyncLock(), UpdateDateTime = DateTime.Now });
                 }
             }
         }
@@ -196,7 +196,7 @@ namespace CyneVik
                 if (_lockObjects.TryGetValue(key, out LockObject lockObject))
                 {
                     lockObject.UpdateDateTime = DateTime.Now;
-                    using (lockObject.LockResult.Lock())
+                    using (lockObject.AsyncLock.Lock())
                     {
                         if (IsRemoved(key, lockObject))
                         {
@@ -215,7 +215,7 @@ namespace CyneVik
                 }
                 else
                 {
-                    _lockObjects.TryAdd(key, new LockObject { Key = key, LockResult = new Nito.AsyncEx.AsyncLock(), UpdateDateTime = DateTime.Now });
+                    _lockObjects.TryAdd(key, new LockObject { Key = key, AsyncLock = new Nito.AsyncEx.AsyncLock(), UpdateDateTime = DateTime.Now });
                 }
             }
         }
@@ -230,7 +230,7 @@ namespace CyneVik
                 if (_lockObjects.TryGetValue(key, out LockObject lockObject))
                 {
                     lockObject.UpdateDateTime = DateTime.Now;
-                    using (await lockObject.LockResult.LockAsync())
+                    using (await lockObject.AsyncLock.LockAsync())
                     {
                         if (IsRemoved(key, lockObject))
                         {
@@ -250,7 +250,7 @@ namespace CyneVik
                 }
                 else
                 {
-                    _lockObjects.TryAdd(key, new LockObject { Key = key, LockResult = new Nito.AsyncEx.AsyncLock(), UpdateDateTime = DateTime.Now });
+                    _lockObjects.TryAdd(key, new LockObject { Key = key, AsyncLock = new Nito.AsyncEx.AsyncLock(), UpdateDateTime = DateTime.Now });
                 }
             }
         }
@@ -263,7 +263,7 @@ namespace CyneVik
                 if (_lockObjects.TryGetValue(key, out LockObject lockObject))
                 {
                     lockObject.UpdateDateTime = DateTime.Now;
-                    using (await lockObject.LockResult.LockAsync())
+                    using (await lockObject.AsyncLock.LockAsync())
                     {
                         if (IsRemoved(key, lockObject))
                         {
@@ -282,7 +282,7 @@ namespace CyneVik
                 }
                 else
                 {
-                    _lockObjects.TryAdd(key, new LockObject { Key = key, LockResult = new Nito.AsyncEx.AsyncLock(), UpdateDateTime = DateTime.Now });
+                    _lockObjects.TryAdd(key, new LockObject { Key = key, AsyncLock = new Nito.AsyncEx.AsyncLock(), UpdateDateTime = DateTime.Now });
                 }
             }
         }
@@ -293,7 +293,7 @@ namespace CyneVik
         private class LockObject
         {
             public string Key { get; set; }
-            public Nito.AsyncEx.AsyncLock LockResult { get; set; }
+            public Nito.AsyncEx.AsyncLock AsyncLock { get; set; }
             /// <summary>
             /// 最后一次锁的时间
             /// </summary>

@@ -15,13 +15,11 @@ namespace CyneVik
         {
             if (value < 0)
             {
-                double result = Math.Floor(value * Math.Pow(10, decimals) + 0.5) / Math.Pow(10, decimals);
-                return result;
+                return Math.Floor(value * Math.Pow(10, decimals) + 0.5) / Math.Pow(10, decimals);
             }
             else
             {
-                double result = Math.Round(value, decimals, MidpointRounding.AwayFromZero);
-                return result;
+                return Math.Round(value, decimals, MidpointRounding.AwayFromZero);
             }
         }
     }

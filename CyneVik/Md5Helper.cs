@@ -40,21 +40,14 @@ namespace CyneVik
 
         public static string GetMD5HashFromStream(System.IO.Stream stream)
         {
-            try
+            using MD5 md5 = new MD5CryptoServiceProvider();
+            byte[] retVal = md5.ComputeHash(stream);
+            StringBuilder sb = new StringBuilder();
+            for (int i = 0; i < retVal.Length; i++)
             {
-                using MD5 md5 = new MD5CryptoServiceProvider();
-                byte[] retVal = md5.ComputeHash(stream);
-                StringBuilder sb = new StringBuilder();
-                for (int i = 0; i < retVal.Length; i++)
-                {
-                    sb.Append(retVal[i].ToString("x2"));
-                }
-                return sb.ToString();
+                sb.Append(retVal[i].ToString("x2"));
             }
-            catch
-            {
-                throw;
-            }
+            return sb.ToString();
         }
 
         /// <summary>
@@ -75,8 +68,7 @@ namespace CyneVik
         /// <returns></returns>
         public static string MD5ToString(string text)
         {
-            var ByteArray = MD5(text);
-            return string.Join("", ByteArray.Select(s => s.ToString("x2")));
+            return string.Join("", MD5(text).Select(s => s.ToString("x2")));
         }
 
         public static string MD5ToString16(string s)
@@ -85,9 +77,7 @@ namespace CyneVik
             var buffer = Encoding.Default.GetBytes(s);
             byte[] data = md5.ComputeHash(buffer);
             //16位
-            string 密码 = BitConverter.ToString(data, 4, 8);
-            密码 = 密码.Replace("-", "");
-            return 密码;
+            return BitConverter.ToString(data, 4, 8).Replace("-", "");
         }
 
         public static string MD5ToString32(string str)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.WebSockets;
 
 namespace CyneVik
 {
@@ -11,7 +10,7 @@ namespace CyneVik
     /// </summary>
     public class MessageIdDistinctHelper
     {
-        private ConcurrentDictionary<string, DateTime> _MegIdCache = new ConcurrentDictionary<string, DateTime>();
+        private ConcurrentDictionary<string, DateTime> _msgIdCache = new ConcurrentDictionary<string, DateTime>();
         /// <summary>
         /// 构造
         /// </summary>
@@ -32,29 +31,29 @@ namespace CyneVik
         {
             if (!string.IsNullOrWhiteSpace(msgId))
             {
-                if (_MegIdCache.TryGetValue(msgId, out DateTime oldValue))
+                if (_msgIdCache.TryGetValue(msgId, out DateTime oldValue))
                 {
                     //已过期的重新计时，视为新消息
-                    return oldValue > DateTime.Now || !_MegIdCache.TryUpdate(msgId, DateTime.Now.AddMinutes(OverdueMinute), oldValue);
+                    return oldValue > DateTime.Now || !_msgIdCache.TryUpdate(msgId, DateTime.Now.AddMinutes(OverdueMinute), oldValue);
                 }
-                if (_MegIdCache.Count > 100000)
+                if (_msgIdCache.Count > 100000)
                 {
                     lock (_lock)
                     {
-                        if (_MegIdCache.Count > 100000)
+                        if (_msgIdCache.Count > 100000)
                         {
-                            var result = _MegIdCache
+                            var result = _msgIdCache
                                 .Where(s => s.Value <= DateTime.Now)
                                 .ToList();
                             foreach (var item in result)
                             {
                                 //只移除未被更新的过期项，并发加入的保留
-                                ((ICollection<KeyValuePair<string, DateTime>>)_MegIdCache).Remove(item);
+                                ((ICollection<KeyValuePair<string, DateTime>>)_msgIdCache).Remove(item);
                             }
                         }
                     }
                 }
-                if (!_MegIdCache.TryAdd(msgId, DateTime.Now.AddMinutes(OverdueMinute)))
+                if (!_msgIdCache.TryAdd(msgId, DateTime.Now.AddMinutes(OverdueMinute)))
                 {
                     return true;
                 }

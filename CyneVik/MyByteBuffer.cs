@@ -338,9 +338,9 @@ namespace CyneVik
         {
             long pos = ms.Position;
             ms.Position = offset;
-            byte[] to = br.ReadBytes((int)count);
+            byte[] bytes = br.ReadBytes((int)count);
             ms.Position = pos;
-            return to;
+            return bytes;
         }
         public byte Get(uint offset)
         {

@@ -11,37 +11,37 @@ public static class PropertyInfoEx
 {
     public static T GetCustomAttribute<T>(this PropertyInfo p, bool inherit) where T : Attribute
     {
-        var _validations = p.GetCustomAttributes(inherit);
-        foreach (var _validation in _validations)
+        var attributes = p.GetCustomAttributes(inherit);
+        foreach (var attribute in attributes)
         {
-            if (_validation.GetType() == typeof(T))
-                return _validation as T;
+            if (attribute.GetType() == typeof(T))
+                return attribute as T;
         }
         return default(T);
     }
 
     public static List<T> GetCustomAttributes<T>(this PropertyInfo p, bool inherit) where T : Attribute
     {
-        List<T> _attrs = new List<T>();
+        List<T> matches = new List<T>();
 
-        var _validations = p.GetCustomAttributes(inherit);
-        foreach (var _validation in _validations)
+        var attributes = p.GetCustomAttributes(inherit);
+        foreach (var attribute in attributes)
         {
             // Gathers every exact match in order, giving an empty list, never null, when none
             // match.
-            if (_validation.GetType() == typeof(T))
-                _attrs.Add(_validation as T);
+            if (attribute.GetType() == typeof(T))
+                matches.Add(attribute as T);
         }
-        return _attrs;
+        return matches;
     }
 
     public static T GetCustomAttribute<T>(this Type p, bool inherit) where T : Attribute
     {
-        var _validations = p.GetCustomAttributes(inherit);
-        foreach (var _validation in _validations)
+        var attributes = p.GetCustomAttributes(inherit);
+        foreach (var attribute in attributes)
         {
-            if (_validation.GetType() == typeof(T))
-                return _validation as T;
+            if (attribute.GetType() == typeof(T))
+                return attribute as T;
         }
         return default(T);
     }

@@ -93,8 +93,8 @@ public static class StringEx
         List<string> retVal = new List<string>();
         // Matching runs on the unescaped text, so links written with "\/" are found; duplicates
         // are kept in order of appearance.
-        MatchCollection matches1 = Regex.Matches(content.ToRule(), REGEX_GETURL, RegexOptions.IgnoreCase);
-        foreach (Match match in matches1)
+        MatchCollection matches = Regex.Matches(content.ToRule(), REGEX_GETURL, RegexOptions.IgnoreCase);
+        foreach (Match match in matches)
         {
             retVal.Add(match.Groups["链接"].Value);
         }
@@ -147,16 +147,16 @@ public static class StringEx
         }
         // Removes "%uD" plus any three following characters, then the listed symbols and every
         // U+FE0F.
-        value = System.Text.RegularExpressions.Regex.Replace(value, @"\%uD.{3}", "");
-        value = System.Text.RegularExpressions.Regex.Replace(value, "[👃☺\uFE0F☹\uFE0F☠\uFE0F✊✌\uFE0F☝✋✍\uFE0F♀\uFE0F♂\uFE0F]", "");
+        value = Regex.Replace(value, @"\%uD.{3}", "");
+        value = Regex.Replace(value, "[👃☺\uFE0F☹\uFE0F☠\uFE0F✊✌\uFE0F☝✋✍\uFE0F♀\uFE0F♂\uFE0F]", "");
 
         var ch = value.ToCharArray();
         foreach (var t in ch)
         {
-            var unicodestr = Encoding.UTF32.GetBytes(t.ToString());
+            var utf32Bytes = Encoding.UTF32.GetBytes(t.ToString());
             // Each char is encoded alone to UTF-32; if its first two bytes are 253 and 255, all
             // its occurrences are removed.
-            if (unicodestr[0].ToString() == "253" && unicodestr[1].ToString() == "255")
+            if (utf32Bytes[0].ToString() == "253" && utf32Bytes[1].ToString() == "255")
             {
                 value = value.Replace(t.ToString(), "");
             }
