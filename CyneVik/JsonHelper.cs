@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -153,35 +152,10 @@ namespace CyneVik
             return arrayByte;
         }
 
-        /// <summary>
-        /// 只还原简单数据类型（基元、字符串、枚举、时间、Guid 及其数组和 List），其它类型抛出 SerializationException
-        /// </summary>
-        private class PlainTypeBinder : SerializationBinder
-        {
-            public override Type BindToType(string assemblyName, string typeName)
-            {
-                var type = Type.GetType(typeName + ", " + assemblyName);
-                if (type != null && IsPlain(type))
-                {
-                    return type;
-                }
-
-                throw new SerializationException("不允许反序列化的类型:" + typeName);
-            }
-
-            private static bool IsPlain(Type type)
-            {
-                return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal)
-                       || type == typeof(DateTime) || type == typeof(TimeSpan) || type == typeof(Guid)
-                       || (type.IsArray && IsPlain(type.GetElementType()))
-                       || (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) && IsPlain(type.GetGenericArguments()[0]));
-            }
-        }
-
         public static Object ArrayDeserialize(Byte[] array)
         {
             MemoryStream ms = new MemoryStream(array);
-            BinaryFormatter bf = new BinaryFormatter { Binder = new PlainTypeBinder() };
+            BinaryFormatter bf = new BinaryFormatter();
             Object obj = bf.Deserialize(ms);
             ms.Close();
             return obj;

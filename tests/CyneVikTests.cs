@@ -33,6 +33,8 @@ public class CyneVikTests
         public decimal Price { get; set; }
     }
 
+    [Serializable] public class Point { public int X; public int Y; public string Name; }
+
     public interface IShape { int Sides { get; set; } }
     public class Square : IShape { public int Sides { get; set; } }
     public class Holder
@@ -64,7 +66,8 @@ public class CyneVikTests
         Assert.Null(JsonHelper.Serialize(null));
         Assert.Equal("abc", JsonHelper.ArrayDeserialize(JsonHelper.ObjectSerialze("abc")));
         Assert.Equal(new List<int> { 1, 2 }, JsonHelper.ArrayDeserialize(JsonHelper.ObjectSerialze(new List<int> { 1, 2 })));
-        Assert.Throws<System.Runtime.Serialization.SerializationException>(() => JsonHelper.ArrayDeserialize(JsonHelper.ObjectSerialze(new System.Collections.Hashtable())));
+        var point = (Point)JsonHelper.ArrayDeserialize(JsonHelper.ObjectSerialze(new Point { X = 3, Y = 4, Name = "bin" }));
+        Assert.Equal((3, 4, "bin"), (point.X, point.Y, point.Name));
         Assert.Equal(3, (int)JsonHelper.JObjectParse("{\"n\":3}")["n"]);
         var ex = Assert.Throws<Exception>(() => JsonHelper.JObjectParse("[1]"));
         Assert.Contains("[1]", ex.Message);
